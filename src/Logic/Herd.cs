@@ -197,7 +197,7 @@ namespace KerbinFauna.Logic
         /// awake.
         /// </summary>
         public bool Awake => S.Activity == Activity.Always
-            || (S.Activity == Activity.Diurnal ? Daylight > 0.3 : Daylight < 0.15);
+            || (S.Activity == Activity.Day ? Daylight > 0.3 : Daylight < 0.15);
 
         /// <summary>
         /// Above 0.3 m counts as in the air. Swimmers have negative Z, so they never count as
