@@ -570,6 +570,13 @@ namespace KerbinFauna
       }
     }
 
+    // A cleared disc of radius r metres around a point: its unit vector and the cos of its angular radius.
+    static double[] ClearingOf(CelestialBody b, double lat, double lon, double r)
+    {
+      double a = lat * Math.PI / 180, o = lon * Math.PI / 180;
+      return new[] { Math.Cos(a) * Math.Cos(o), Math.Cos(a) * Math.Sin(o), Math.Sin(a), Math.Cos(r / b.Radius) };
+    }
+
     void OnKilled(Ecosystem.Member prey, int i, SpeciesDef by)
     {
       // The member's tag is cast back to the LiveHerd that Spawn registered with the ecosystem.

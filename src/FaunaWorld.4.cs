@@ -57,34 +57,34 @@ namespace KerbinFauna
             }
             if (flockCompute == null || flockShader == null) return null;
             CelestialBody body = h.body;
-            // the ground under a point of the flock, a little above the surface
-            BirdFlock.GroundFn ground = v => {
-                Vector3d p = PartLoader.Instance.transform.TransformPoint(new Vector3(v.x, v.y, 0f));
-                return (Vector3)body.GetWorldSurfacePosition(
-                    ToLatitude(body, p), ToLongitude(body, p), 0.0)
-                    + 0.25f * s.Length * (p - body.position).normalized; };
+            // the ground under a point of the flock, a little above the surface; none under the sea
+            Transform frame = PartLoader.Instance.transform;
+            BirdFlock.GroundFn ground = (float x, float y, out float z) => {
+                Vector3d p = frame.TransformPoint(new Vector3(x, y, 0f));
+                double la = body.GetLatitude(p), lo = body.GetLongitude(p), alt = body.TerrainAltitude(la, lo, true);
+                z = frame.InverseTransformPoint((Vector3)body.GetWorldSurfacePosition(la, lo, alt)).z + 0.25f * (float)s.Length;
+                return !body.ocean || alt >= 0; };
             float step = Mathf.Max((float)s.Length * 1.5f, 0.25f);
             // Seeded from the flock's seed, so the same seed yields the same run of perch choices;
             // every perch call shares this one generator.
             System.Random perchRng = new System.Random(seed);
-            // the height of the grass and the bushes the flock can settle on
-            Func<Vector2, float, float> cover = (v, up) => {
-                Vector3d up3 = PartLoader.Instance.transform.TransformDirection(new Vector3(v.x, v.y, 0f));
-                Vector3 g = ground(v);
-                return Mathf.Max(
-                    FaunaCover.BlockerHeight(PartLoader.Instance.transform.InverseTransformPoint(g),
-                                   (float)up3.x, (float)up3.y, (float)up3.z, up)
-                        + Vector3.Dot(g, up3) - up,
-                    FaunaCover.BushHeight(body, g, up3, up));
-            };
-            // PerchSpot gets the vector from the point to the body's centre and accepts every
-            // candidate spot. The perch height goes into x and the down direction into y, z and w;
-            // the along and toward outputs are dropped.
-            BirdFlock.PerchFn perch = v => {
-                Vector3d up3 = body.position - PartLoader.Instance.transform.TransformPoint(new Vector3(v.x, v.y, 0f));
-                FaunaCover.PerchSpot(body, up3, out Vector3d down, out Vector3d along,
-                    out Vector3d toward, out double height, x => true, perchRng);
-                return new Vector4((float)height, (float)down.x, (float)down.y, (float)down.z); };
+            // the height of the trees the flock can settle on: the tallest within the radius
+            Func<Vector2, float, float> cover = (v, radius) => {
+                float top = 0f;
+                foreach (var t in ParallaxTrees.Near(frame.TransformPoint(new Vector3(v.x, v.y, 0f)), radius))
+                    top = Mathf.Max(top, t.Key.bounds.max.y * t.Value.MultiplyVector(Vector3.up).magnitude);
+                return top; };
+            // perches on the trees within the radius, baked from each mesh and moved into the
+            // flock's frame, then dealt a few per tree
+            BirdFlock.PerchFn perch = (c, radius, into) => {
+                var trees = new List<Vector3[]>();
+                foreach (var t in ParallaxTrees.Near(frame.TransformPoint(new Vector3(c.x, c.y, 0f)), radius))
+                {
+                    Vector3[] spots = BirdFlock.BakePerches(t.Key, step);
+                    for (int i = 0; i < spots.Length; i++) spots[i] = frame.InverseTransformPoint(t.Value.MultiplyPoint3x4(spots[i]));
+                    trees.Add(spots);
+                }
+                return BirdFlock.SpreadPerches(trees, step, into, perchRng); };
             SpeciesStats st = s.Stats;
             // The last argument is true only when the caller fixed the bird count.
             var flock = new BirdFlock(flockCompute, flockShader, n, (float)s.Length, seed, ground, perch, birds > 0)

@@ -205,14 +205,14 @@ namespace KerbinFauna
                 var at = (Vector3d)SchoolFrame(live).MultiplyPoint3x4(f.Centre);
                 // A flock not in herds belongs to a swarm's migrant and is always a migration. A
                 // herd's flock that is flying while some, but not all, birds are grounded counts
-                // as coming in. For example, 30 alive with 12 grounded gives Coming, and 0 or 30
-                // grounded gives Generic.
+                // as a roost lifting. For example, 30 alive with 12 grounded gives RoostLifting, and 0
+                // or 30 grounded gives None.
                 var moment = !herds.Contains(live)
                     ? Moment.Migration
                     : f.Now == BirdFlock.Mode.Flying && f.Grounded > 0 && f.Grounded < f.Alive
-                        ? Moment.Coming
-                        : Moment.Generic;
-                flat = at - eye;
+                        ? Moment.RoostLifting
+                        : Moment.None;
+                var flat = at - eye;
                 if (flat.sqrMagnitude > r2) continue;
 
                 // Flocks are reported as one subject of fixed size 10 at their centre, and never
@@ -242,6 +242,9 @@ namespace KerbinFauna
         internal string TestCatalogue() =>
             catalogue.Species.Count + " species: " + string.Join(", ",
                 catalogue.Species.Select(s => s.Name + (visuals[s].prefab != null ? "" : " (placeholder)")).ToArray());
+
+        /// <summary>The loaded species of that name, or null.</summary>
+        internal SpeciesDef TestSpecies(string name) => catalogue.Species.FirstOrDefault(s => s.Name == name);
 
         /// <summary>Whether a species' bundled model turned out to be usable.</summary>
         internal bool TestHasModel(string name) => visuals[TestSpecies(name)].prefab != null;

@@ -54,6 +54,21 @@ namespace KerbinFauna
         static Shader flockShader;
         static bool flockTried;
 
+        // the live world: herds by cell key, cells that rolled empty, swarms and their timers
+        readonly List<LiveHerd> herds = new List<LiveHerd>();
+        readonly Dictionary<string, LiveHerd> live = new Dictionary<string, LiveHerd>();
+        readonly HashSet<string> empty = new HashSet<string>();
+        readonly List<Swarm> swarms = new List<Swarm>();
+        readonly Dictionary<SpeciesDef, double> nextSwarm = new Dictionary<SpeciesDef, double>();
+        readonly System.Random swarmRng = new System.Random();
+        readonly Ecosystem eco = new Ecosystem();
+        readonly Dictionary<CelestialBody, List<double[]>> clearings = new Dictionary<CelestialBody, List<double[]>>();
+        readonly List<KeyValuePair<double, KeyValuePair<LiveHerd, int>>> nearCandidates = new List<KeyValuePair<double, KeyValuePair<LiveHerd, int>>>();
+        readonly Vector4[] flockThreats = new Vector4[16];
+        readonly Vector4[] schoolThreats = new Vector4[16], schoolThreatVel = new Vector4[16];
+        readonly Matrix4x4[] batch = new Matrix4x4[1023];
+        readonly Plane[] frustum = new Plane[6];
+
         LiveHerd jh;
         int jsw;
         Quaternion jq1, jq2;
@@ -349,11 +364,11 @@ namespace KerbinFauna
                 D(sn, "nearRange", ref nearRange); D(sn, "vesselFleeSpeed", ref vesselFleeSpeed);
                 D(sn, "densityScale", ref densityScale);
                 D(sn, "photoScience", ref PhotoScience);
-                D(sn, "huntScience", ref Logic.Photo.MomentScience[(int)Logic.Photo.Moment.Hunt]);
-                D(sn, "killScience", ref Logic.Photo.MomentScience[(int)Logic.Photo.Moment.Kill]);
-                D(sn, "roostScience", ref Logic.Photo.MomentScience[(int)Logic.Photo.Moment.Roost]);
-                D(sn, "stampedeScience", ref Logic.Photo.MomentScience[(int)Logic.Photo.Moment.Stampede]);
-                D(sn, "migrationScience", ref Logic.Photo.MomentScience[(int)Logic.Photo.Moment.Migration]);
+                D(sn, "huntScience", ref Logic.Photo.MomentScience[(int)Logic.Moment.Hunt]);
+                D(sn, "killScience", ref Logic.Photo.MomentScience[(int)Logic.Moment.Kill]);
+                D(sn, "roostScience", ref Logic.Photo.MomentScience[(int)Logic.Moment.RoostLifting]);
+                D(sn, "stampedeScience", ref Logic.Photo.MomentScience[(int)Logic.Moment.Stampede]);
+                D(sn, "migrationScience", ref Logic.Photo.MomentScience[(int)Logic.Moment.Migration]);
                 I(sn, "maxAnimals", ref maxAnimals);
                 I(sn, "groundSamplesPerFrame", ref groundSamplesPerFrame);
                 I(sn, "drawLayer", ref drawLayer);

@@ -66,6 +66,7 @@ public class ConfigNode
         return false;
     }
     public void RemoveValue(string key) => values.list.RemoveAll(v => v.name == key);
+    public void RemoveValues(string key) => RemoveValue(key);
     public void RemoveNode(string key) { ConfigNode n = GetNode(key); if (n != null) nodes.list.Remove(n); }
     public void RemoveNodes(string key) => nodes.list.RemoveAll(n => n.name == key);
     public void ClearData() { values.list.Clear(); nodes.list.Clear(); }
@@ -159,13 +160,9 @@ public class ConfigNode
 public class GameDatabase
 {
     public static GameDatabase Instance { get; } = new GameDatabase();
-    public readonly List<UrlConfig> root = new List<UrlConfig>();
-
-    public class UrlConfig
-    {
-        public string type, url;
-        public ConfigNode config;
-    }
+    public readonly List<UrlDir.UrlConfig> root = new List<UrlDir.UrlConfig>();
+    /// <summary>No models are loaded here: every lookup finds nothing.</summary>
+    public GameObject GetModelPrefab(string url) => null;
 
     /// <summary>Reads every .cfg file under a GameData folder.</summary>
     public void LoadDirectory(string gameData)
@@ -174,10 +171,19 @@ public class GameDatabase
         {
             string rel = Path.GetRelativePath(gameData, file).Replace('\\', '/');
             foreach (ConfigNode n in ConfigNode.Load(file).nodes)
-                root.Add(new UrlConfig { type = n.name, url = rel.Substring(0, rel.Length - 4) + "/" + (n.GetValue("name") ?? n.name), config = n });
+                root.Add(new UrlDir.UrlConfig { type = n.name, url = rel.Substring(0, rel.Length - 4) + "/" + (n.GetValue("name") ?? n.name), config = n });
         }
     }
 
     public ConfigNode[] GetConfigNodes(string type) => root.Where(u => u.type == type).Select(u => u.config).ToArray();
-    public UrlConfig[] GetConfigs(string type) => root.Where(u => u.type == type).ToArray();
+    public UrlDir.UrlConfig[] GetConfigs(string type) => root.Where(u => u.type == type).ToArray();
+}
+
+public class UrlDir
+{
+    public class UrlConfig
+    {
+        public string type, url;
+        public ConfigNode config;
+    }
 }

@@ -37,8 +37,8 @@ public class CelestialBody : MonoBehaviour
     public double GetAltitude(Vector3d p) => (p - position).magnitude - Radius;
 
     Vector3d Local(Vector3d p) => Quaternion.Inverse(transform.rotation) * (p - position);
-    public double GetLatitude(Vector3d p) { Vector3d l = Local(p).normalized; return Math.Asin(Math.Max(-1, Math.Min(1, l.y))) * 180 / Math.PI; }
-    public double GetLongitude(Vector3d p) { Vector3d l = Local(p); return Math.Atan2(l.z, l.x) * 180 / Math.PI; }
+    public double GetLatitude(Vector3d p, bool worldSpace = false) { Vector3d l = Local(p).normalized; return Math.Asin(Math.Max(-1, Math.Min(1, l.y))) * 180 / Math.PI; }
+    public double GetLongitude(Vector3d p, bool worldSpace = false) { Vector3d l = Local(p); return Math.Atan2(l.z, l.x) * 180 / Math.PI; }
 
     public double TerrainAltitude(double lat, double lon, bool allowNegative = false)
     {
@@ -57,6 +57,7 @@ public class PQS : MonoBehaviour
     public static int cacheSideVertCount = 15;
     public PQ[] quads;
     public int maxLevel;
+    public double radius = 600000;
 }
 
 public class PQ : MonoBehaviour
@@ -88,12 +89,14 @@ public class Vessel : MonoBehaviour
     public KerbalEVA evaController;
     public List<ProtoCrewMember> crew = new List<ProtoCrewMember>();
 
-    public bool Landed => situation == Situations.LANDED || situation == Situations.PRELAUNCH;
-    public bool Splashed => situation == Situations.SPLASHED;
+    public bool Landed, Splashed;
+    public Vector3d srf_velocity;
     public Vector3d GetWorldPos3D() => transform.position;
-    public double latitude => mainBody != null ? mainBody.GetLatitude(GetWorldPos3D()) : 0;
-    public double longitude => mainBody != null ? mainBody.GetLongitude(GetWorldPos3D()) : 0;
-    public double altitude => mainBody != null ? mainBody.GetAltitude(GetWorldPos3D()) : 0;
+    // Setting one of the three moves the vessel there on its body.
+    public double latitude { get => mainBody != null ? mainBody.GetLatitude(GetWorldPos3D()) : 0; set => Place(value, longitude, altitude); }
+    public double longitude { get => mainBody != null ? mainBody.GetLongitude(GetWorldPos3D()) : 0; set => Place(latitude, value, altitude); }
+    public double altitude { get => mainBody != null ? mainBody.GetAltitude(GetWorldPos3D()) : 0; set => Place(latitude, longitude, value); }
+    void Place(double lat, double lon, double alt) { if (mainBody != null) transform.position = (Vector3)mainBody.GetWorldSurfacePosition(lat, lon, alt); }
     public List<ProtoCrewMember> GetVesselCrew() => crew;
     public void GoOnRails() { packed = true; }
     public void GoOffRails() { packed = false; }
@@ -107,9 +110,10 @@ public class Vessel : MonoBehaviour
         mainBody = body;
         double alt = Math.Max(body.TerrainAltitude(lat, lon, true), body.ocean ? 0 : double.MinValue);
         situation = body.ocean && body.TerrainAltitude(lat, lon, true) < 0 ? Situations.SPLASHED : Situations.LANDED;
+        Landed = situation == Situations.LANDED; Splashed = !Landed;
         Vector3d at = body.GetWorldSurfacePosition(lat, lon, alt);
         Vector3d up = (at - body.position).normalized;
-        transform.SetPositionAndRotation(at, Quaternion.FromToRotation(Vector3.up, up));
+        transform.SetPositionAndRotation((Vector3)at, Quaternion.FromToRotation(Vector3.up, (Vector3)up));
         heightFromTerrain = 0;
     }
 }
@@ -130,6 +134,8 @@ public class Part : MonoBehaviour
     public uint flightID;
     public Transform airlock;
     public bool ShieldedFromAirstream;
+    public float mass = 0.1f;
+    public AttachRules attachRules = new AttachRules();
     public readonly List<PartModule> Modules = new List<PartModule>();
 
     public T FindModuleImplementing<T>() where T : class => Modules.OfType<T>().FirstOrDefault();
@@ -141,6 +147,8 @@ public class Part : MonoBehaviour
         return null;
     }
 }
+
+public class AttachRules { public bool stack, srfAttach, allowStack, allowSrfAttach; }
 
 public class BaseEvent
 {
@@ -170,7 +178,11 @@ public class BaseFieldList
     readonly object host;
     public BaseFieldList(object host) { this.host = host; }
     public object GetValue(string name) => host.GetType().GetField(name)?.GetValue(host);
+    readonly Dictionary<string, BaseField> fields = new Dictionary<string, BaseField>();
+    public BaseField this[string name] => fields.TryGetValue(name, out BaseField f) ? f : fields[name] = new BaseField { name = name };
 }
+
+public class BaseField { public string name; public bool guiActive = true, guiActiveEditor = true; }
 
 public class PartModule : MonoBehaviour
 {
@@ -179,7 +191,8 @@ public class PartModule : MonoBehaviour
     public string moduleName => GetType().Name;
     public readonly BaseEventList Events = new BaseEventList();
     public readonly BaseActionList Actions = new BaseActionList();
-    public BaseFieldList Fields => new BaseFieldList(this);
+    BaseFieldList fields;
+    public BaseFieldList Fields => fields ??= new BaseFieldList(this);
 
     public PartModule()
     {
@@ -222,7 +235,13 @@ public class PartModule : MonoBehaviour
     }
 }
 
-public class KerbalEVA : PartModule { public Transform helmetTransform; }
+public class KerbalEVA : PartModule
+{
+    public Transform helmetTransform;
+    /// <summary>Set by the host: takes the kerbal back into a part and makes that vessel active.</summary>
+    public static Func<KerbalEVA, Part, bool> Board;
+    public bool BoardPart(Part p) => Board != null && Board(this, p);
+}
 
 public class FlightEVA : MonoBehaviour
 {
@@ -295,12 +314,44 @@ public class SpaceCenter : MonoBehaviour
     public static SpaceCenter Instance { get; set; }
     public double Latitude, Longitude;
     public float AreaRadius = 500f;
+    public CelestialBody cb;
 }
 
-public class LaunchSite { public string name; public double lat, lon; }
+public class LaunchSite
+{
+    public string name;
+    public CelestialBody Body;
+    public SpawnPoint[] spawnPoints = new SpawnPoint[0];
+    public class SpawnPoint { public string name; public double latitude, longitude, altitude; public bool latlonaltSet; }
+}
+
+public static class OrbitPhysicsManager { public static void HoldVesselUnpack(int frames) { } }
 
 public class PSystemSetup : MonoBehaviour
 {
     public static PSystemSetup Instance { get; set; }
     public List<LaunchSite> LaunchSites = new List<LaunchSite>();
+}
+
+public enum EngineType { Generic, SolidBooster, LiquidFuel, Piston, Turbine, ScramJet, Electric, Nuclear, MonoProp }
+
+public class ModuleEngines : PartModule { public bool EngineIgnited; public float finalThrust; public EngineType engineType; }
+public class ModuleWheelBase : PartModule { }
+
+/// <summary>A kerbal's inventory: the names of the parts it holds, by slot.</summary>
+public class ModuleInventoryPart : PartModule
+{
+    public readonly Dictionary<int, string> slots = new Dictionary<int, string>();
+    public bool StoreCargoPartAtSlot(string partName, int slot)
+    {
+        if (PartLoader.getPartInfoByName(partName) == null || slots.ContainsKey(slot)) return false;
+        slots[slot] = partName;
+        return true;
+    }
+    public bool ContainsPart(string partName) => slots.ContainsValue(partName);
+}
+
+namespace Expansions.Serenity
+{
+    public class ModuleRoboticServoRotor : PartModule { public float currentRPM; }
 }

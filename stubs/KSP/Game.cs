@@ -71,7 +71,10 @@ public class ProtoScenarioModule
     public ConfigNode moduleValues = new ConfigNode("SCENARIO");
     public List<GameScenes> targetScenes = new List<GameScenes>();
     public ScenarioModule moduleRef;
+    public ConfigNode GetData() => moduleRef != null ? Game.Save(this) : moduleValues;
 }
+
+public enum EditorFacility { None, VAB, SPH }
 
 public enum SaveMode { OVERWRITE, APPEND, ABORT }
 
@@ -180,13 +183,19 @@ public class Game
     public Game Updated()
     {
         foreach (ProtoScenarioModule p in scenarios)
-            if (p.moduleRef != null)
-            {
-                p.moduleValues = new ConfigNode("SCENARIO");
-                p.moduleValues.AddValue("name", p.moduleName);
-                p.moduleRef.OnSave(p.moduleValues);
-            }
+            if (p.moduleRef != null) p.moduleValues = Save(p);
         return this;
+    }
+
+    /// <summary>Loads the game into its start scene.</summary>
+    public void Start() { HighLogic.CurrentGame = this; HighLogic.LoadScene(startScene); }
+
+    internal static ConfigNode Save(ProtoScenarioModule p)
+    {
+        var n = new ConfigNode("SCENARIO");
+        n.AddValue("name", p.moduleName);
+        p.moduleRef.OnSave(n);
+        return n;
     }
 
     public ConfigNode ToNode()
@@ -213,7 +222,7 @@ public class Game
 
 public static class GamePersistence
 {
-    public static Game CreateNewGame(string name, Game.Modes mode, GameParameters pars, string flag, GameScenes start, object editor)
+    public static Game CreateNewGame(string name, Game.Modes mode, GameParameters pars, string flag, GameScenes start, EditorFacility editor)
         => new Game { Title = name, Mode = mode, Parameters = pars ?? new GameParameters(), startScene = start };
 
     /// <summary>Writes saves/&lt;folder&gt;/&lt;name&gt;.sfs under the game folder.</summary>

@@ -100,6 +100,7 @@ public class ModuleDataTransmitter : PartModule, IScienceDataTransmitter
 public class ModuleScienceContainer : PartModule
 {
     public readonly List<ScienceData> stored = new List<ScienceData>();
+    public ScienceData[] GetData() => stored.ToArray();
     public bool StoreData(List<IScienceDataContainer> from, bool reviewNow, bool dumpRepeats, bool allowDuplicates)
     {
         bool any = false;

@@ -123,13 +123,10 @@ public class RnDBuilding : MonoBehaviour
     void OnClicked() => GameEvents.onGUIRnDComplexSpawn.Fire();
 }
 
-namespace KSP.Localization
+public static class LocalizationExtensions
 {
-    public static class LocalizationExtensions
-    {
-        /// <summary>Drops the game's gender suffix ("^N") from a display name.</summary>
-        public static string LocalizeRemoveGender(this string s) { int i = s.IndexOf('^'); return i >= 0 ? s.Substring(0, i) : s; }
-    }
+    /// <summary>Drops the game's gender suffix ("^N") from a display name.</summary>
+    public static string LocalizeRemoveGender(this string s) { int i = s.IndexOf('^'); return i >= 0 ? s.Substring(0, i) : s; }
 }
 
 namespace KSP.UI
@@ -205,4 +202,10 @@ namespace UnityEngine
         public Vector2 offsetMax { get; set; }
         public Rect rect => new Rect(0, 0, offsetMax.x - offsetMin.x, offsetMax.y - offsetMin.y);
     }
+}
+
+namespace KSP.Localization
+{
+    /// <summary>The game's text lookup: here every tag stands for itself.</summary>
+    public static class Localizer { public static string Format(string tag) => tag; }
 }

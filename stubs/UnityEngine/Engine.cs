@@ -78,6 +78,10 @@ namespace UnityEngine
         public static void Quit() => QuitCalled = true;
     }
 
+    public enum EventType { MouseDown, MouseUp, KeyDown, KeyUp, Repaint, Layout }
+    /// <summary>The GUI event being handled; the frame loop's OnGUI pass is a repaint.</summary>
+    public class Event { public EventType type = EventType.Repaint; public static Event current { get; } = new Event(); }
+
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public struct RaycastHit
@@ -86,7 +90,19 @@ namespace UnityEngine
         public float distance;
     }
 
-    public class Collider : Component { public bool enabled { get; set; } = true; public bool isTrigger { get; set; } }
+    public struct Ray
+    {
+        public Vector3 origin, direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+    }
+
+    /// <summary>No physics scene: a collider's bounds are a point at its transform and rays miss it.</summary>
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true; public bool isTrigger { get; set; }
+        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public bool Raycast(Ray ray, out RaycastHit hit, float max) { hit = default; return false; }
+    }
     public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
     public class Rigidbody : Component { public bool isKinematic { get; set; } public bool detectCollisions { get; set; } = true; }
 

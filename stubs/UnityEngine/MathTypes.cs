@@ -14,6 +14,7 @@ namespace UnityEngine
         public static float Max(params float[] v) { float m = v[0]; foreach (float f in v) if (f > m) m = f; return m; }
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
+        public static int Min(params int[] v) { int m = v[0]; foreach (int f in v) if (f < m) m = f; return m; }
         public static float Min(params float[] v) { float m = v[0]; foreach (float f in v) if (f < m) m = f; return m; }
         public static float Abs(float a) => Math.Abs(a);
         public static int Abs(int a) => Math.Abs(a);
@@ -163,6 +164,8 @@ namespace UnityEngine
 
         public static Matrix4x4 identity => new Matrix4x4(new Vector4(1, 0, 0, 0), new Vector4(0, 1, 0, 0), new Vector4(0, 0, 1, 0), new Vector4(0, 0, 0, 1));
 
+        public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
+        public Quaternion rotation => Quaternion.LookRotation(GetColumn(2), GetColumn(1));
         public Vector4 GetColumn(int i) => i switch
         {
             0 => new Vector4(m00, m10, m20, m30),
@@ -266,6 +269,7 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         }
+        public static Color operator /(Color c, float f) => new Color(c.r / f, c.g / f, c.b / f, c.a / f);
         public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
         public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
@@ -309,12 +313,14 @@ namespace UnityEngine
             center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f;
         }
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        public float SqrDistance(Vector3 p) => (Vector3.Max(min, Vector3.Min(max, p)) - p).sqrMagnitude;
         public bool Contains(Vector3 p) { Vector3 lo = min, hi = max; return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z; }
     }
 
     public static class GeometryUtility
     {
         // Planes left, right, bottom, top, near, far from a camera's view-projection matrix.
+        public static void CalculateFrustumPlanes(Camera cam, Plane[] planes) => CalculateFrustumPlanes(cam).CopyTo(planes, 0);
         public static Plane[] CalculateFrustumPlanes(Camera cam) => CalculateFrustumPlanes(cam.projectionMatrix * cam.worldToCameraMatrix);
         public static Plane[] CalculateFrustumPlanes(Matrix4x4 m)
         {

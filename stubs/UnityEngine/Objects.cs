@@ -40,6 +40,13 @@ namespace UnityEngine
             return c;
         }
         public static Object Instantiate(Object original) => original.Clone();
+        public static T Instantiate<T>(T original, Vector3 at, Quaternion rotation) where T : Object
+        {
+            T c = Instantiate(original);
+            Transform t = c is GameObject g ? g.transform : (c as Component)?.transform;
+            if (t != null) t.SetPositionAndRotation(at, rotation);
+            return c;
+        }
         internal virtual Object Clone() => (Object)MemberwiseClone();
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();

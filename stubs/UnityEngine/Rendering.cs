@@ -20,6 +20,7 @@ namespace UnityEngine
         public int subMeshCount { get; set; } = 1;
         public UnityEngine.Rendering.IndexFormat indexFormat { get; set; }
         public void SetTriangles(int[] t, int sub) => triangles = t;
+        public void SetUVs(int channel, List<Vector2> uvs) => uv = uvs.ToArray();
         public int[] GetTriangles(int sub) => triangles;
         public uint GetIndexCount(int sub) => (uint)triangles.Length;
         public uint GetIndexStart(int sub) => 0;
@@ -41,6 +42,7 @@ namespace UnityEngine
     {
         /// <summary>No shaders are compiled here; every lookup finds nothing.</summary>
         public static Shader Find(string name) => null;
+        public bool isSupported => false;
         public static int PropertyToID(string name) => name.GetHashCode();
     }
 
@@ -71,6 +73,10 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels(Color[] c) => Array.Copy(c, pixels, Math.Min(c.Length, pixels.Length));
+        public void SetPixels(int x, int y, int w, int h, Color[] c)
+        {
+            for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) pixels[(y + j) * width + x + i] = c[j * w + i];
+        }
         public void ReadPixels(Rect r, int x, int y) { }
         public void Apply() { }
         public void Apply(bool mips, bool noLonger) { }
@@ -91,6 +97,7 @@ namespace UnityEngine
         public bool Create() => true;
         public void Release() { }
         public bool IsCreated() => true;
+        public static RenderTexture GetTemporary(int w, int h) => new RenderTexture(w, h, 0);
         public static RenderTexture GetTemporary(int w, int h, int depth) => new RenderTexture(w, h, depth);
         public static RenderTexture GetTemporary(int w, int h, int depth, RenderTextureFormat f) => new RenderTexture(w, h, depth);
         public static void ReleaseTemporary(RenderTexture rt) { }
@@ -170,6 +177,7 @@ namespace UnityEngine
         public static void DrawMesh(Mesh m, Matrix4x4 at, Material mat, int layer) { }
         public static void DrawMesh(Mesh m, Matrix4x4 at, Material mat, int layer, Camera cam, int sub, MaterialPropertyBlock p, ShadowCastingMode s, bool receive) { }
         public static void DrawMeshInstanced(Mesh m, int sub, Material mat, Matrix4x4[] at, int count, MaterialPropertyBlock p, ShadowCastingMode s, bool receive, int layer) { }
+        public static void DrawMeshInstancedIndirect(Mesh m, int sub, Material mat, Bounds b, ComputeBuffer args, int offset, MaterialPropertyBlock p, ShadowCastingMode s, bool receive, int layer, Camera cam) { }
         public static void DrawMeshInstancedIndirect(Mesh m, int sub, Material mat, Bounds b, ComputeBuffer args, int offset, MaterialPropertyBlock p, ShadowCastingMode s, bool receive, int layer) { }
         public static void Blit(Texture src, RenderTexture dst) { }
     }
@@ -257,7 +265,11 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock p) { }
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } public Transform[] bones { get; set; } = new Transform[0]; }
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; } public Transform[] bones { get; set; } = new Transform[0];
+        public void BakeMesh(Mesh m) { if (sharedMesh != null) { m.vertices = sharedMesh.vertices; m.normals = sharedMesh.normals; m.uv = sharedMesh.uv; m.triangles = sharedMesh.triangles; m.bounds = sharedMesh.bounds; } }
+    }
     public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
 
     public class Projector : Behaviour
@@ -269,16 +281,33 @@ namespace UnityEngine
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 10f;
         public int ignoreLayers { get; set; }
+        public float aspectRatio { get; set; } = 1f;
     }
 
     public enum WrapMode { Default = 0, Once = 1, Loop = 2 }
 
-    public class AnimationState { public string name; public float speed = 1f; public float time; public WrapMode wrapMode; }
+    public class AnimationState
+    {
+        public string name; public float speed = 1f; public float time; public WrapMode wrapMode;
+        public bool enabled; public float weight;
+        public AnimationClip clip;
+        public float length => clip != null ? clip.length : 0f;
+        public float normalizedTime { get => length > 0 ? time / length : 0f; set => time = value * length; }
+    }
+
+    public class AnimationClip : Object { public float length; public WrapMode wrapMode; }
+    public enum AnimationCullingType { AlwaysAnimate, BasedOnRenderers }
 
     /// <summary>Holds clips by name; nothing is animated.</summary>
-    public class Animation : Behaviour
+    public class Animation : Behaviour, System.Collections.IEnumerable
     {
         readonly Dictionary<string, AnimationState> states = new Dictionary<string, AnimationState>();
+        public AnimationCullingType cullingType { get; set; }
+        public System.Collections.IEnumerator GetEnumerator() => states.Values.GetEnumerator();
+        public void AddClip(AnimationClip clip, string name) => states[name] = new AnimationState { name = name, clip = clip };
+        public AnimationClip GetClip(string name) => this[name]?.clip;
+        public void Sample() { }
+        public void CrossFade(string name, float fade) => Play(name);
         public WrapMode wrapMode { get; set; }
         public AnimationState this[string name] => states.TryGetValue(name, out AnimationState s) ? s : null;
         public bool Play(string name) { playing = name; return states.ContainsKey(name); }

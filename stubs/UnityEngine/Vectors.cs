@@ -27,6 +27,7 @@ namespace UnityEngine
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+        public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0, 0);
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
@@ -164,6 +165,10 @@ public struct Vector3d
     public static bool operator ==(Vector3d a, Vector3d b) => (a - b).sqrMagnitude < 1e-18;
     public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
     public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
+    public static Vector3d operator +(Vector3d a, Vector3 b) => a + (Vector3d)b;
+    public static Vector3d operator +(Vector3 a, Vector3d b) => (Vector3d)a + b;
+    public static Vector3d operator -(Vector3d a, Vector3 b) => a - (Vector3d)b;
+    public static Vector3d operator -(Vector3 a, Vector3d b) => (Vector3d)a - b;
     public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
     public static double Dot(Vector3d a, Vector3d b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3d Cross(Vector3d a, Vector3d b) =>
