@@ -53,5 +53,20 @@ FAUNA_SPECIES
             Assert.Equal(0, cat.Density(s, "Kerbin", "Shores", 100, 0));
             Assert.Equal(0, cat.Density(s, "Kerbin", "Grasslands", 2000, 0));
         }
+
+        [Fact]
+        public void TheShippedSpeciesLoadWithoutWarnings()
+        {
+            string dir = System.AppContext.BaseDirectory;
+            while (!System.IO.Directory.Exists(System.IO.Path.Combine(dir, "GameData"))) dir = System.IO.Path.GetDirectoryName(dir);
+            var nodes = System.IO.Directory.GetFiles(System.IO.Path.Combine(dir, "GameData", "KerbinFauna"), "*.cfg")
+                .SelectMany(f => ConfigNode.Load(f).nodes.Cast<ConfigNode>()).ToList();
+            var cat = new Catalogue();
+            cat.Load(nodes.Where(n => n.name == "FAUNA_SPECIES").Select(Cfg), nodes.Where(n => n.name == "FAUNA_BIOMES").Select(Cfg), null);
+
+            Assert.Empty(cat.Warnings);
+            Assert.Equal(15, cat.Species.Count);
+            Assert.All(cat.Species, s => Assert.True(cat.CanLiveOn(s, "Kerbin")));
+        }
     }
 }
