@@ -59,10 +59,10 @@ FAUNA_SPECIES
         {
             string dir = System.AppContext.BaseDirectory;
             while (!System.IO.Directory.Exists(System.IO.Path.Combine(dir, "GameData"))) dir = System.IO.Path.GetDirectoryName(dir);
-            var nodes = System.IO.Directory.GetFiles(System.IO.Path.Combine(dir, "GameData", "KerbinFauna"), "*.cfg")
-                .SelectMany(f => ConfigNode.Load(f).nodes.Cast<ConfigNode>()).ToList();
+            var db = new GameDatabase();
+            db.LoadDirectory(System.IO.Path.Combine(dir, "GameData"));
             var cat = new Catalogue();
-            cat.Load(nodes.Where(n => n.name == "FAUNA_SPECIES").Select(Cfg), nodes.Where(n => n.name == "FAUNA_BIOMES").Select(Cfg), null);
+            cat.Load(db.GetConfigNodes("FAUNA_SPECIES").Select(Cfg), db.GetConfigNodes("FAUNA_BIOMES").Select(Cfg), null);
 
             Assert.Empty(cat.Warnings);
             Assert.Equal(15, cat.Species.Count);
