@@ -273,6 +273,41 @@ namespace KerbinFauna
             return best;
         }
 
+        /// <summary>Where a live herd's living animals are on average; its origin when none is left.</summary>
+        static Vector3d Centre(LiveHerd h)
+        {
+            var sum = Vector3d.zero;
+            var n = 0;
+            for (var i = 0; i < h.herd.A.Length; i++)
+                if (h.herd.A[i].Alive) { sum += AnimalWorld(h, i); n++; }
+            return n > 0 ? sum / n : HerdWorld(h, 0, 0);
+        }
+
+        /// <summary>How many of a herd's living animals are in each state, as "5 Graze, 2 Walk".</summary>
+        static string States(LiveHerd h) =>
+            string.Join(", ", h.herd.A.Where(a => a.Alive).GroupBy(a => a.State).OrderBy(g => g.Key)
+                                .Select(g => g.Count() + " " + g.Key).ToArray());
+
+        /// <summary>One line per live herd, nearest first: species, distance, bearing point, animals alive and their states.</summary>
+        internal IEnumerable<string> TestHerds(Vector3d from)
+        {
+            var c = CultureInfo.InvariantCulture;
+            foreach (var h in herds.OrderBy(l => (Centre(l) - from).magnitude))
+            {
+                var at = Centre(h);
+                yield return h.sp.Name + " herd " + (at - from).magnitude.ToString("F0", c) + " m off at " +
+                             h.body.GetLatitude(at).ToString("F4", c) + ", " + h.body.GetLongitude(at).ToString("F4", c) + ": " +
+                             h.herd.AliveCount + " of " + h.herd.A.Length + " alive (" + States(h) + ")";
+            }
+        }
+
+        /// <summary>The states of the nearest herd of a species to a point, or that there is none.</summary>
+        internal string TestStates(string species, Vector3d near)
+        {
+            var h = herds.Where(l => l.sp.Name == species).OrderBy(l => (Centre(l) - near).magnitude).FirstOrDefault();
+            return h == null ? "no " + species + " herd" : h.sp.Name + " herd: " + States(h);
+        }
+
         /// <summary>Whether the camera is actually where the school is, and how the readbacks are going.</summary>
         internal string TestSchool(Vector3d from, Vector3d probe, out Vector3d centre)
         {

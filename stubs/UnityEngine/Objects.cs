@@ -148,9 +148,9 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            foreach (Transform c in transform.children.ToList()) c.gameObject.DestroyNow();
-            foreach (Component c in components.ToList()) c.DestroyNow();
             destroyed = true;
+            foreach (Transform c in transform.children.ToList()) c.gameObject.DestroyNow();
+            foreach (Component c in components.ToList()) if (!(c is Transform)) c.DestroyNow();
             transform.SetParent(null);
             all.Remove(this);
         }

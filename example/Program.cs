@@ -1,0 +1,39 @@
+// Starts the mod the way the game would and prints what it does.
+using System;
+using System.Linq;
+using UnityEngine;
+
+namespace KerbinFauna.Example
+{
+    static class Program
+    {
+        static void Main()
+        {
+            FaunaWorld w = Host.Fly(0, 0.2);
+            Console.WriteLine(w.TestCatalogue());
+            Herds(w, "after 1 s");
+            Host.Frames(30);
+            Herds(w, "after 31 s");
+
+            // The craft's jet engine starts: the herds hear it through the mod's own vessel noise.
+            Part engine = new GameObject("engine").AddComponent<Part>();
+            ModuleEngines jet = engine.gameObject.AddComponent<ModuleEngines>();
+            engine.Modules.Add(jet);
+            jet.engineType = EngineType.Turbine; jet.EngineIgnited = true; jet.finalThrust = 120;
+            Host.Craft.parts.Add(engine);
+            Host.Frames(3);
+            Herds(w, "3 s after a 120 kN jet started");
+            jet.EngineIgnited = false;
+            Host.Frames(120);
+            Herds(w, "2 min after the engine stopped");
+            Console.WriteLine("Deaths recorded: " + FaunaScenario.Deaths.Count);
+        }
+
+        static void Herds(FaunaWorld w, string when)
+        {
+            var lines = w.TestHerds(Host.Craft.GetWorldPos3D()).ToList();
+            Console.WriteLine(lines.Count + " herds near the craft " + when + ", the nearest eight:");
+            foreach (string l in lines.Take(8)) Console.WriteLine("  " + l);
+        }
+    }
+}
