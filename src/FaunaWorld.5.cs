@@ -308,6 +308,40 @@ namespace KerbinFauna
             return h == null ? "no " + species + " herd" : h.sp.Name + " herd: " + States(h);
         }
 
+        /// <summary>A species' habitat density at a point of a body, in herds per square kilometre.</summary>
+        internal double TestDensity(SpeciesDef s, CelestialBody b, double lat, double lon) => Density(b, s, lat, lon);
+
+        /// <summary>A noise in the air at a world point, heard as a vessel's engine would be.</summary>
+        internal void TestHear(CelestialBody body, Vector3d at, double level)
+        {
+            double x, y;
+            Project(body, body.GetLatitude(at), body.GetLongitude(at), out x, out y);
+            eco.Hear(x, y, level, false);
+        }
+
+        /// <summary>A herd of a species placed at a point on the active body; false when the species is not loaded.</summary>
+        internal bool TestSpawn(string species, Vector3d at, int count)
+        {
+            var s = TestSpecies(species);
+            var b = FlightGlobals.currentMainBody;
+            if (s == null || b == null) return false;
+            var key = s.Name + " placed " + herds.Count.ToString(CultureInfo.InvariantCulture) + " " + Planetarium.GetUniversalTime().ToString("R", CultureInfo.InvariantCulture);
+            Spawn(b, s, key, b.GetLatitude(at), b.GetLongitude(at), count, Catalogue.Seed(key));
+            return true;
+        }
+
+        /// <summary>Makes every predator herd hungry now; returns how many there are.</summary>
+        internal int TestMakeHungry()
+        {
+            var n = 0;
+            foreach (var h in herds)
+                if (h.sp.Stats.Diet == Diet.Predator) { h.herd.Hunger = 0; n++; }
+            return n;
+        }
+
+        /// <summary>How many living animals of all herds are in a state.</summary>
+        internal int TestCount(AnimalState state) => herds.Sum(h => h.herd.A.Count(a => a.Alive && a.State == state));
+
         /// <summary>Whether the camera is actually where the school is, and how the readbacks are going.</summary>
         internal string TestSchool(Vector3d from, Vector3d probe, out Vector3d centre)
         {
