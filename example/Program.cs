@@ -26,7 +26,18 @@ namespace KerbinFauna.Example
             jet.EngineIgnited = false;
             Host.Frames(120);
             Herds(w, "2 min after the engine stopped");
-            Console.WriteLine("Deaths recorded: " + FaunaScenario.Deaths.Count);
+
+            // Two hungry filins are set down 40 m from the nearest striders, and hunt.
+            Vector3d striders = w.TestNearestAnimal("strider", Host.Craft.GetWorldPos3D());
+            w.TestSpawn("filin", striders + Host.Craft.transform.right * 40, 2);
+            Console.WriteLine("Two filins placed 40 m from the striders; " + w.TestMakeHungry() + " predator herds made hungry");
+            for (int s = 0; s < 300 && FaunaScenario.Deaths.Count == 0; s += 10)
+            {
+                Host.Frames(10);
+                Console.WriteLine("  " + (s + 10) + " s: stalking " + w.TestCount(Logic.AnimalState.Stalk) + ", chasing " + w.TestCount(Logic.AnimalState.Chase)
+                                  + ", eating " + w.TestCount(Logic.AnimalState.Eat) + "; " + w.TestStates("strider", striders));
+            }
+            Console.WriteLine("Deaths recorded: " + string.Join(", ", FaunaScenario.Deaths.Keys));
         }
 
         static void Herds(FaunaWorld w, string when)
