@@ -289,16 +289,18 @@ namespace KerbinFauna
                                 .Select(g => g.Count() + " " + g.Key).ToArray());
 
         /// <summary>One line per live herd, nearest first: species, distance, bearing point, animals alive and their states.</summary>
-        internal IEnumerable<string> TestHerds(Vector3d from)
+        internal List<string> TestHerds(Vector3d from)
         {
             var c = CultureInfo.InvariantCulture;
+            var lines = new List<string>();
             foreach (var h in herds.OrderBy(l => (Centre(l) - from).magnitude))
             {
                 var at = Centre(h);
-                yield return h.sp.Name + " herd " + (at - from).magnitude.ToString("F0", c) + " m off at " +
+                lines.Add(h.sp.Name + " herd " + (at - from).magnitude.ToString("F0", c) + " m off at " +
                              h.body.GetLatitude(at).ToString("F4", c) + ", " + h.body.GetLongitude(at).ToString("F4", c) + ": " +
-                             h.herd.AliveCount + " of " + h.herd.A.Length + " alive (" + States(h) + ")";
+                             h.herd.AliveCount + " of " + h.herd.A.Length + " alive (" + States(h) + ")");
             }
+            return lines;
         }
 
         /// <summary>The states of the nearest herd of a species to a point, or that there is none.</summary>
@@ -341,6 +343,210 @@ namespace KerbinFauna
 
         /// <summary>How many living animals of all herds are in a state.</summary>
         internal int TestCount(AnimalState state) => herds.Sum(h => h.herd.A.Count(a => a.Alive && a.State == state));
+
+        /// <summary>The k-th nearest herd to a point, of one species when named: its species and centre.</summary>
+        internal bool TestHerdCentre(int k, Vector3d from, out string species, out Vector3d centre, string only = null)
+        {
+            var h = herds.Where(l => only == null || l.sp.Name == only).OrderBy(l => (Centre(l) - from).magnitude).Skip(k).FirstOrDefault();
+            species = h?.sp.Name;
+            centre = h != null ? Centre(h) : from;
+            return h != null;
+        }
+
+        /// <summary>How far the nearest living land animal is from a point; infinity when there is none.</summary>
+        internal double TestNearestAnimal(Vector3d to)
+        {
+            var best = double.PositiveInfinity;
+            foreach (var h in herds.Where(l => l.sp.Stats.Medium == Medium.Land))
+                for (var i = 0; i < h.herd.A.Length; i++)
+                    if (h.herd.A[i].Alive) best = Math.Min(best, (AnimalWorld(h, i) - to).magnitude);
+            return best;
+        }
+
+        /// <summary>The living animal of a species nearest a point: its herd and index, or null.</summary>
+        LiveHerd NearestOf(string species, Vector3d to, out int index)
+        {
+            LiveHerd best = null;
+            index = -1;
+            var bestD = double.MaxValue;
+            foreach (var h in herds.Where(l => l.sp.Name == species))
+                for (var i = 0; i < h.herd.A.Length; i++)
+                {
+                    if (!h.herd.A[i].Alive) continue;
+                    var d = (AnimalWorld(h, i) - to).magnitude;
+                    if (d < bestD) { bestD = d; best = h; index = i; }
+                }
+            return best;
+        }
+
+        /// <summary>How the nearest herds are spaced: nearest-neighbour gaps of the animals within a range of the craft.</summary>
+        internal string TestGaps(double range)
+        {
+            var c = CultureInfo.InvariantCulture;
+            var eye = FlightGlobals.ActiveVessel != null ? FlightGlobals.ActiveVessel.GetWorldPos3D() : Vector3d.zero;
+            var gaps = new List<double>();
+            var overlaps = 0;
+            foreach (var h in herds)
+            {
+                var pts = new List<Vector3d>();
+                for (var i = 0; i < h.herd.A.Length; i++)
+                    if (h.herd.A[i].Alive) pts.Add(AnimalWorld(h, i));
+                for (var i = 0; i < pts.Count; i++)
+                {
+                    if ((pts[i] - eye).magnitude > range) continue;
+                    var gap = double.MaxValue;
+                    for (var j = 0; j < pts.Count; j++)
+                        if (j != i) gap = Math.Min(gap, (pts[j] - pts[i]).magnitude);
+                    if (gap == double.MaxValue) continue;
+                    gaps.Add(gap);
+                    if (gap < h.sp.Width) overlaps++;
+                }
+            }
+            if (gaps.Count == 0) return "gaps within " + range.ToString("F0", c) + " m: no animals in company";
+            gaps.Sort();
+            return "gaps within " + range.ToString("F0", c) + " m: " + gaps.Count + " animals, nearest neighbour " +
+                   gaps[0].ToString("F1", c) + " / " + gaps[gaps.Count / 2].ToString("F1", c) + " m (min / median), " +
+                   overlaps + " closer than their own width";
+        }
+
+        /// <summary>How the animals are moving: how many, how fast, and the fastest.</summary>
+        internal string TestMotion()
+        {
+            var c = CultureInfo.InvariantCulture;
+            int all = 0, moving = 0;
+            double sum = 0, top = 0;
+            string fastest = "";
+            foreach (var h in herds)
+                foreach (var a in h.herd.A)
+                {
+                    if (!a.Alive) continue;
+                    all++;
+                    if (a.Speed < 0.1) continue;
+                    moving++;
+                    sum += a.Speed;
+                    if (a.Speed > top) { top = a.Speed; fastest = h.sp.Name + ", " + a.State; }
+                }
+            return all + " animals, " + moving + " moving" + (moving > 0
+                ? ", mean " + (sum / moving).ToString("F1", c) + " m/s, fastest " + top.ToString("F1", c) + " m/s (" + fastest + ")"
+                : "");
+        }
+
+        /// <summary>The animals drawn with their own model: species, index, distance from the camera and clip.</summary>
+        internal IEnumerable<string> TestNear()
+        {
+            var cam = FlightCamera.fetch != null && FlightCamera.fetch.mainCamera != null
+                ? (Vector3d)FlightCamera.fetch.mainCamera.transform.position : Vector3d.zero;
+            foreach (var h in herds)
+                for (var i = 0; i < h.near.Length; i++)
+                    if (h.near[i] != null && h.near[i].go != null)
+                        yield return h.sp.Name + " #" + i + " " + ((Vector3d)h.near[i].go.transform.position - cam).magnitude.ToString("F0", CultureInfo.InvariantCulture) +
+                                     " m from the camera, " + h.herd.A[i].State + ", clip " + (h.near[i].clip ?? "none");
+        }
+
+        /// <summary>One line on the animal of a species nearest a point: state, speed, heading, height and clip.</summary>
+        internal string TestTrace(string species, Vector3d at)
+        {
+            var h = NearestOf(species, at, out var i);
+            if (h == null) return "no " + species;
+            var c = CultureInfo.InvariantCulture;
+            var a = h.herd.A[i];
+            return species + " #" + i + ": " + a.State + ", " + a.Speed.ToString("F2", c) + " m/s, heading " +
+                   (a.Heading * 180 / Math.PI).ToString("F0", c) + " deg, z " + a.Z.ToString("F2", c) + " m over shown ground " +
+                   h.shownAlt[i].ToString("F2", c) + " m (sampled " + h.ground[i].ToString("F2", c) + " m), clip " +
+                   (h.near[i] != null ? h.near[i].clip ?? "none" : "no model");
+        }
+
+        /// <summary>The plane the animal of a species nearest a point stands on: its up and its feet, as drawn.</summary>
+        internal bool TestPlane(string species, Vector3d near, out Vector3 normal, out Vector3 at)
+        {
+            var h = NearestOf(species, near, out var i);
+            normal = Vector3.up; at = near;
+            if (h == null) return false;
+            var p = AnimalWorld(h, i);
+            normal = Rotation(h, i, p) * Vector3.up;
+            at = p;
+            return true;
+        }
+
+        /// <summary>
+        /// An animal in a state, and a way to follow it: with group, the centre of all in that state
+        /// in its herd. At least min of the herd must be in the state; one species only when named.
+        /// </summary>
+        internal bool TestChaser(out Func<Vector3d> at, AnimalState state, int min, bool group = false, string species = null)
+        {
+            at = null;
+            foreach (var h in herds)
+            {
+                if (species != null && h.sp.Name != species) continue;
+                var idx = Enumerable.Range(0, h.herd.A.Length).Where(i => h.herd.A[i].Alive && h.herd.A[i].State == state).ToList();
+                if (idx.Count < min) continue;
+                var live = h;
+                var one = idx[0];
+                at = group
+                    ? (Func<Vector3d>)(() =>
+                    {
+                        var sum = Vector3d.zero; var n = 0;
+                        for (var i = 0; i < live.herd.A.Length; i++)
+                            if (live.herd.A[i].Alive && live.herd.A[i].State == state) { sum += AnimalWorld(live, i); n++; }
+                        return n > 0 ? sum / n : Centre(live);
+                    })
+                    : () => AnimalWorld(live, one);
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>How far the nearest living animal a hunter takes is from a point, and where it is.</summary>
+        internal double TestNearestPrey(SpeciesDef hunter, Vector3d from, out Vector3d prey)
+        {
+            prey = from;
+            var best = double.MaxValue;
+            foreach (var h in herds.Where(l => Ecosystem.Hunts(hunter, l.sp)))
+                for (var i = 0; i < h.herd.A.Length; i++)
+                {
+                    if (!h.herd.A[i].Alive) continue;
+                    var p = AnimalWorld(h, i);
+                    if ((p - from).magnitude < best) { best = (p - from).magnitude; prey = p; }
+                }
+            return best;
+        }
+
+        int jn;
+        float jworst, jturn;
+
+        /// <summary>
+        /// One frame's sample of how the animal of a species nearest a point is drawn: the change
+        /// of its step from the last frame's, in place and in turn, and any switch of clip.
+        /// </summary>
+        internal void TestJitter(string species, Vector3d near)
+        {
+            var h = NearestOf(species, near, out var i);
+            if (h == null) return;
+            var m = h.near[i] != null ? h.near[i].go : null;
+            var p = m != null ? m.transform.position : (Vector3)AnimalWorld(h, i);
+            var q = m != null ? m.transform.rotation : Rotation(h, i, AnimalWorld(h, i));
+            var clip = h.near[i]?.clip;
+            if (h == jh && jn >= 2)
+            {
+                jworst = Math.Max(jworst, (p - 2 * jp1 + jp2).magnitude);
+                jturn = Math.Max(jturn, Math.Abs(Quaternion.Angle(q, jq1) - Quaternion.Angle(jq1, jq2)));
+                if (clip != jclip) jsw++;
+            }
+            if (h != jh) jn = 0;
+            jh = h; jn++;
+            jp2 = jp1; jp1 = p; jq2 = jq1; jq1 = q; jclip = clip;
+        }
+
+        /// <summary>What TestJitter saw since the last report; the count starts again.</summary>
+        internal string TestJitterReport()
+        {
+            var c = CultureInfo.InvariantCulture;
+            var r = jh == null ? "jitter: nothing sampled"
+                : "jitter of the " + jh.sp.Name + " over " + jn + " frames: worst change of step " + (jworst * 100).ToString("F1", c) +
+                  " cm and of turn " + jturn.ToString("F2", c) + " deg, " + jsw + " clip switches (now " + (jclip ?? "none") + ")";
+            jh = null; jn = jsw = 0; jworst = jturn = 0;
+            return r;
+        }
 
         /// <summary>Whether the camera is actually where the school is, and how the readbacks are going.</summary>
         internal string TestSchool(Vector3d from, Vector3d probe, out Vector3d centre)

@@ -54,6 +54,8 @@ namespace UnityEngine
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
+        /// <summary>The angle in degrees of the turn from one rotation to the other.</summary>
+        public static float Angle(Quaternion a, Quaternion b) { float d = Math.Min(1f, Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w)); return 2f * (float)Math.Acos(d) * 57.29578f; }
         public static Quaternion Inverse(Quaternion q)
         {
             float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
