@@ -1,8 +1,10 @@
-// The example host: does the game's part for the mod and no more. It loads the mod's GameData,
-// builds a flight scene on a plain Kerbin (sea to the west, a coast, grassland rising to mountains
-// to the east) and lets the stand-in game create the mod's own addons and scenarios.
+// The example host: does the game's part for the mod and no more. It loads the mod's GameData
+// and parts, builds a plain Kerbin (a continent from longitude 0 to 180 with a coast at each end,
+// grassland rising to mountains, sea elsewhere), launches craft the way the game does and lets the
+// stand-in game create the mod's own addons and scenarios.
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 
 namespace KerbinFauna.Example
@@ -10,6 +12,7 @@ namespace KerbinFauna.Example
     public static class Host
     {
         static bool loaded;
+        static string craftFile;
 
         /// <summary>The GameData folder beside the project, found upwards from the program.</summary>
         public static string GameData()
@@ -19,18 +22,12 @@ namespace KerbinFauna.Example
             return Path.Combine(dir, "GameData");
         }
 
-        /// <summary>The game's loading screen: config files and the mod's assembly, once.</summary>
-        public static void Load()
+        /// <summary>Height above sea level: 2 km a degree inland from either coast, 3 km at most, 400 m deep sea.</summary>
+        public static double Terrain(double lat, double lon)
         {
-            if (loaded) return;
-            loaded = true;
-            GameDatabase.Instance.LoadDirectory(GameData());
-            HighLogic.AddMod(typeof(FaunaWorld).Assembly);
-            HighLogic.SceneLoading += s => { if (s == GameScenes.FLIGHT) BuildFlight(); };
+            lon = ((lon % 360) + 540) % 360 - 180;
+            return Math.Max(-400, Math.Min(3000, 2000 * Math.Min(lon, 180 - lon) - 50));
         }
-
-        /// <summary>Height above sea level: 2 km a degree of longitude from a coast at 0.025° east, 3 km at most.</summary>
-        public static double Terrain(double lat, double lon) => Math.Max(-400, Math.Min(3000, 2000 * lon - 50));
 
         public static string Biome(double lat, double lon)
         {
@@ -41,34 +38,111 @@ namespace KerbinFauna.Example
 
         public static CelestialBody Kerbin { get; private set; }
         public static Vessel Craft { get; private set; }
-        public static double Lat = 0, Lon = 0.2;
+        public static double Lat, Lon;
 
-        /// <summary>What the game builds for a flight: the bodies, the sun, the craft landed at Lat/Lon and its camera.</summary>
-        static void BuildFlight()
+        /// <summary>The game's loading screen, once: config files, parts, the mod's assembly, the bodies and the space centre.</summary>
+        public static void Load()
         {
-            FlightGlobals.Bodies.Clear();
-            FlightGlobals.VesselsLoaded.Clear();
-            Kerbin = new GameObject("Kerbin").AddComponent<CelestialBody>();
+            if (loaded) return;
+            loaded = true;
+            GameDatabase.Instance.LoadDirectory(GameData());
+            HighLogic.AddMod(typeof(FaunaWorld).Assembly);
+            HighLogic.SceneLoading += s => { if (s == GameScenes.FLIGHT) BuildFlight(); };
+            FlightDriver.Launch = (craft, flag, site, crew) => { craftFile = craft; HighLogic.LoadScene(GameScenes.FLIGHT); };
+
+            PartLoader.Instance = Kept("PartLoader").AddComponent<PartLoader>();
+            foreach (ConfigNode p in GameDatabase.Instance.GetConfigNodes("PART"))
+                PartLoader.Instance.loadedParts.Add(new AvailablePart { name = p.GetValue("name"), title = p.GetValue("title"), category = p.GetValue("category"), partConfig = p });
+
+            Kerbin = Kept("Kerbin").AddComponent<CelestialBody>();
             Kerbin.bodyName = Kerbin.displayName = "Kerbin";
             Kerbin.ocean = true;
             Kerbin.Terrain = Terrain;
             Kerbin.BiomeAt = Biome;
-            CelestialBody sun = new GameObject("Sun").AddComponent<CelestialBody>();
+            // The terrain's quad tree as the game has it before any quad is built: six root faces.
+            Kerbin.pqsController = Kerbin.gameObject.AddComponent<PQS>();
+            Kerbin.pqsController.quads = new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back }.Select(face =>
+            {
+                PQ q = new GameObject("root").AddComponent<PQ>();
+                q.transform.SetParent(Kerbin.transform, false);
+                q.sphereRoot = Kerbin.pqsController;
+                q.positionPlanePosition = q.positionPlanetRelative = face;
+                q.positionPlanet = (Vector3d)face * Kerbin.Radius;
+                return q;
+            }).ToArray();
+            CelestialBody sun = Kept("Sun").AddComponent<CelestialBody>();
             sun.bodyName = "Sun";
             sun.transform.position = new Vector3(1.36e10f, 0, 0);   // noon over longitude 0
             FlightGlobals.Bodies.Add(Kerbin);
             FlightGlobals.Bodies.Add(sun);
-            Planetarium.fetch = new GameObject("Planetarium").AddComponent<Planetarium>();
+            Planetarium.fetch = Kept("Planetarium").AddComponent<Planetarium>();
             Planetarium.fetch.Sun = sun;
-            PartLoader.Instance = new GameObject("PartLoader").AddComponent<PartLoader>();
+            SpaceCenter.Instance = Kept("SpaceCenter").AddComponent<SpaceCenter>();
+            SpaceCenter.Instance.cb = Kerbin;
+            SpaceCenter.Instance.Latitude = -0.1;
+            SpaceCenter.Instance.Longitude = 0.06;
+        }
 
+        static GameObject Kept(string name)
+        {
+            var g = new GameObject(name);
+            UnityEngine.Object.DontDestroyOnLoad(g);
+            return g;
+        }
+
+        /// <summary>A part as the game builds it from its config: a blank placeholder model and its modules.</summary>
+        public static Part MakePart(string name, Vessel v)
+        {
+            AvailablePart info = PartLoader.getPartInfoByName(name) ?? new AvailablePart { name = name, title = name };
+            Part p = new GameObject(name).AddComponent<Part>();
+            p.partInfo = info;
+            p.vessel = v;
+            p.transform.SetParent(v.transform, false);
+            Transform model = new GameObject("model").transform;
+            model.SetParent(p.transform, false);
+            Transform pan = new GameObject("pan").transform, tilt = new GameObject("tilt").transform;
+            pan.SetParent(model, false);
+            tilt.SetParent(pan, false);
+            foreach (ConfigNode m in info.partConfig?.GetNodes("MODULE") ?? new ConfigNode[0])
+            {
+                Type t = typeof(FaunaWorld).Assembly.GetType("KerbinFauna." + m.GetValue("name")) ?? typeof(PartModule).Assembly.GetType(m.GetValue("name"));
+                if (t == null) continue;   // another mod's module: not here
+                var pm = (PartModule)p.gameObject.AddComponent(t);
+                pm.part = p;
+                p.Modules.Add(pm);
+                pm.Load(m);
+            }
+            v.parts.Add(p);
+            return p;
+        }
+
+        /// <summary>What the game builds for a flight: the launched craft (or a bare one) landed at Lat/Lon, and its camera.</summary>
+        static void BuildFlight()
+        {
+            FlightGlobals.VesselsLoaded.Clear();
             Craft = new GameObject("Craft").AddComponent<Vessel>();
             Craft.vesselName = "Example";
+            if (craftFile != null)
+            {
+                Lat = SpaceCenter.Instance.Latitude; Lon = SpaceCenter.Instance.Longitude;
+                ConfigNode craft = ConfigNode.Load(craftFile);
+                Craft.vesselName = craft.GetValue("ship") ?? "Craft";
+                foreach (ConfigNode p in craft.GetNodes("PART"))
+                {
+                    string n = p.GetValue("part");
+                    MakePart(n.Contains('_') ? n.Substring(0, n.LastIndexOf('_')) : n, Craft);
+                }
+                Craft.crew.AddRange(HighLogic.CurrentGame.CrewRoster.Crew.Take(1));
+                craftFile = null;
+            }
+            Craft.rootPart = Craft.parts.FirstOrDefault();
             Craft.Land(Kerbin, Lat, Lon);
             FlightGlobals.SetActiveVessel(Craft);
             FlightCamera.fetch = new GameObject("FlightCamera").AddComponent<FlightCamera>();
             FlightCamera.fetch.mainCamera = Camera.main = FlightCamera.fetch.gameObject.AddComponent<Camera>();
             FlightCamera.fetch.transform.position = Craft.transform.position + Craft.transform.up * 3 - Craft.transform.forward * 10;
+            foreach (Part p in Craft.parts) foreach (PartModule m in p.Modules) m.OnStart(StartState.Landed);
+            FlightGlobals.ready = true;
         }
 
         /// <summary>Starts a new game straight into a flight at a point, and returns the mod's live world.</summary>
@@ -86,6 +160,47 @@ namespace KerbinFauna.Example
         public static void Frames(double seconds)
         {
             for (int i = 0; i < seconds / 0.02; i++) EngineLoop.Step(0.02f);
+        }
+
+        /// <summary>
+        /// A game folder as the scripted session finds it: the mod's GameData with the flag file
+        /// naming outDir (when given) and the scenes, and a stock one-part craft.
+        /// </summary>
+        public static void GameFolder(string game, string outDir, string scenes)
+        {
+            Load();
+            Directory.CreateDirectory(Path.Combine(game, "Ships", "VAB"));
+            foreach (string f in Directory.GetFiles(GameData(), "*.cfg", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(game, "GameData", Path.GetRelativePath(GameData(), f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to, true);
+            }
+            File.WriteAllText(Path.Combine(game, "Ships", "VAB", "Kerbal 1.craft"),
+                "ship = Kerbal 1\ntype = VAB\nPART\n{\n\tpart = pod_1\n\tpos = 0,15,0\n}\n");
+            var flag = new ConfigNode();
+            if (outDir != null) flag.AddValue("outDir", outDir);
+            if (scenes != null) flag.AddValue("scenes", scenes);
+            flag.Save(Path.Combine(game, "GameData", "KerbinFauna", "kftest.flag"));
+            KSPUtil.ApplicationRootPath = game;
+            Application.QuitCalled = false;
+        }
+
+        /// <summary>The game's own start over that folder, from the Instantly step and the main menu, stepped until it quits.</summary>
+        public static void Session(string game, string outDir, string scenes)
+        {
+            GameFolder(game, outDir, scenes);
+            HighLogic.StartInstantly();
+            HighLogic.LoadScene(GameScenes.MAINMENU);
+            Run(3600);
+        }
+
+        /// <summary>Steps until the game quits or the time is up; quitting ends the objects that outlive scenes.</summary>
+        public static void Run(double maxSeconds)
+        {
+            for (double t = 0; t < maxSeconds && !Application.QuitCalled; t += 0.02) EngineLoop.Step(0.02f);
+            foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+                if (b.gameObject.name == "KF_TestDriver") UnityEngine.Object.Destroy(b.gameObject);
         }
     }
 }

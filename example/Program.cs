@@ -7,8 +7,9 @@ namespace KerbinFauna.Example
 {
     static class Program
     {
-        static void Main()
+        static void Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "session") { Session(args.Length > 1 ? args[1] : null); return; }
             FaunaWorld w = Host.Fly(0, 0.2);
             Console.WriteLine(w.TestCatalogue());
             Herds(w, "after 1 s");
@@ -38,6 +39,19 @@ namespace KerbinFauna.Example
                                   + ", eating " + w.TestCount(Logic.AnimalState.Eat) + "; " + w.TestStates("strider", striders));
             }
             Console.WriteLine("Deaths recorded: " + string.Join(", ", FaunaScenario.Deaths.Keys));
+        }
+
+        /// <summary>The mod's scripted session over the given scenes (the driver's own list when none), and its summary.</summary>
+        static void Session(string scenes)
+        {
+            string game = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "kerbinfauna-session"), outDir = System.IO.Path.Combine(game, "out");
+            if (System.IO.Directory.Exists(game)) System.IO.Directory.Delete(game, true);
+            Debug.Out = null;
+            Host.Session(game, outDir, scenes);
+            Console.Write(System.IO.File.ReadAllText(System.IO.Path.Combine(outDir, "summary.txt")));
+            Console.WriteLine(System.IO.File.Exists(System.IO.Path.Combine(outDir, "DONE")) ? "DONE"
+                : "FAILED: " + System.IO.File.ReadAllText(System.IO.Path.Combine(outDir, "FAILED")));
+            Console.WriteLine("Files in " + outDir + ": " + string.Join(", ", System.IO.Directory.GetFiles(outDir).Select(System.IO.Path.GetFileName)));
         }
 
         static void Herds(FaunaWorld w, string when)

@@ -34,11 +34,7 @@ namespace KerbinFauna.Tests
             Assert.Equal(0, w.TestDensity(fish, k, 0, 0.02));               // 10 m: too shallow
             Assert.Equal(0, w.TestDensity(fish, k, 0, 0.2));                // dry land
 
-            // the space centre's ground stays clear
-            SpaceCenter.Instance = new UnityEngine.GameObject("ksc").AddComponent<SpaceCenter>();
-            SpaceCenter.Instance.cb = k; SpaceCenter.Instance.Longitude = 0.2;
-            try { Assert.Equal(0, w.TestDensity(strider, k, 0, 0.2)); }
-            finally { SpaceCenter.Instance = null; }
+            Assert.Equal(0, w.TestDensity(strider, k, -0.1, 0.06));         // the space centre stays clear
         }
 
         [Fact]

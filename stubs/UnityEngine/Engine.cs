@@ -74,7 +74,7 @@ namespace UnityEngine
         public static string unityVersion => "stand-in";
         public static RuntimePlatform platform =>
             OperatingSystem.IsLinux() ? RuntimePlatform.LinuxPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.WindowsPlayer;
-        public static bool QuitCalled { get; private set; }
+        public static bool QuitCalled { get; set; }
         public static void Quit() => QuitCalled = true;
     }
 
