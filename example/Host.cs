@@ -39,6 +39,8 @@ namespace KerbinFauna.Example
         public static CelestialBody Kerbin { get; private set; }
         public static Vessel Craft { get; private set; }
         public static double Lat, Lon;
+        /// <summary>The parts of the next craft that Fly puts down (the command pod first).</summary>
+        static string[] flyParts = new string[0];
 
         /// <summary>The game's loading screen, once: config files, parts, the mod's assembly, the bodies and the space centre.</summary>
         public static void Load()
@@ -100,20 +102,69 @@ namespace KerbinFauna.Example
             p.transform.SetParent(v.transform, false);
             Transform model = new GameObject("model").transform;
             model.SetParent(p.transform, false);
-            Transform pan = new GameObject("pan").transform, tilt = new GameObject("tilt").transform;
-            pan.SetParent(model, false);
-            tilt.SetParent(pan, false);
+            // The head's two joints side by side: the camera module turns the tilt joint by the pan too.
+            new GameObject("pan").transform.SetParent(model, false);
+            new GameObject("tilt").transform.SetParent(model, false);
+            // A stock part that this GameData does not hold is the command pod: its hatch, pockets and antenna.
+            if (info.partConfig == null)
+            {
+                p.airlock = p.transform;
+                foreach (Type t in new[] { typeof(ModuleScienceContainer), typeof(ModuleDataTransmitter) }) AddModule(p, t, null);
+            }
             foreach (ConfigNode m in info.partConfig?.GetNodes("MODULE") ?? new ConfigNode[0])
             {
                 Type t = typeof(FaunaWorld).Assembly.GetType("KerbinFauna." + m.GetValue("name")) ?? typeof(PartModule).Assembly.GetType(m.GetValue("name"));
-                if (t == null) continue;   // another mod's module: not here
-                var pm = (PartModule)p.gameObject.AddComponent(t);
-                pm.part = p;
-                p.Modules.Add(pm);
-                pm.Load(m);
+                if (t != null) AddModule(p, t, m);   // another mod's module is not here
             }
             v.parts.Add(p);
             return p;
+        }
+
+        static PartModule AddModule(Part p, Type t, ConfigNode config)
+        {
+            var pm = (PartModule)p.gameObject.AddComponent(t);
+            pm.part = p;
+            p.Modules.Add(pm);
+            if (config != null) pm.Load(config);
+            return pm;
+        }
+
+        /// <summary>A kerbal out of the hatch: his own vessel, with the modules the game and the mod's patch give him.</summary>
+        static KerbalEVA GoEVA(ProtoCrewMember crew, Part from, Transform airlock)
+        {
+            Vessel eva = new GameObject(crew.name).AddComponent<Vessel>();
+            eva.vesselName = crew.name;
+            eva.isEVA = true;
+            eva.vesselType = VesselType.EVA;
+            Vessel ship = from.vessel;
+            eva.Land(ship.mainBody, ship.latitude, ship.longitude + 2 / ship.mainBody.Radius * 180 / Math.PI);
+            Part p = MakePart("kerbalEVA", eva);
+            eva.rootPart = p;
+            var kerbal = (KerbalEVA)AddModule(p, typeof(KerbalEVA), null);
+            eva.evaController = kerbal;
+            AddModule(p, typeof(ModuleInventoryPart), null);
+            AddModule(p, typeof(ModuleScienceContainer), null);
+            foreach (ConfigNode patch in GameDatabase.Instance.root.Where(u => u.type.StartsWith("@PART[kerbalEVA")).Select(u => u.config))
+                foreach (ConfigNode m in patch.GetNodes("MODULE"))
+                    AddModule(p, typeof(FaunaWorld).Assembly.GetType("KerbinFauna." + m.GetValue("name")), m);
+            ship.crew.Remove(crew);
+            eva.crew.Add(crew);
+            foreach (PartModule m in p.Modules) m.OnStart(StartState.Landed);
+            FlightGlobals.SetActiveVessel(eva);
+            return kerbal;
+        }
+
+        /// <summary>Boarding: the kerbal's science goes into the part's container, and the part's vessel is active again.</summary>
+        static bool Board(KerbalEVA kerbal, Part into)
+        {
+            Vessel eva = kerbal.vessel;
+            ModuleScienceContainer pockets = eva.rootPart.FindModuleImplementing<ModuleScienceContainer>(), pod = into.FindModuleImplementing<ModuleScienceContainer>();
+            if (pod != null && pockets != null) { pod.stored.AddRange(pockets.stored); pockets.stored.Clear(); }
+            into.vessel.crew.AddRange(eva.crew);
+            FlightGlobals.VesselsLoaded.Remove(eva);
+            FlightGlobals.SetActiveVessel(into.vessel);
+            UnityEngine.Object.Destroy(eva.gameObject);
+            return true;
         }
 
         /// <summary>What the game builds for a flight: the launched craft (or a bare one) landed at Lat/Lon, and its camera.</summary>
@@ -135,22 +186,30 @@ namespace KerbinFauna.Example
                 Craft.crew.AddRange(HighLogic.CurrentGame.CrewRoster.Crew.Take(1));
                 craftFile = null;
             }
+            else foreach (string n in flyParts) MakePart(n, Craft);
             Craft.rootPart = Craft.parts.FirstOrDefault();
             Craft.Land(Kerbin, Lat, Lon);
             FlightGlobals.SetActiveVessel(Craft);
             FlightCamera.fetch = new GameObject("FlightCamera").AddComponent<FlightCamera>();
             FlightCamera.fetch.mainCamera = Camera.main = FlightCamera.fetch.gameObject.AddComponent<Camera>();
-            FlightCamera.fetch.transform.position = Craft.transform.position + Craft.transform.up * 3 - Craft.transform.forward * 10;
+            CameraManager.Instance = FlightCamera.fetch.gameObject.AddComponent<CameraManager>();
+            FlightEVA.fetch = FlightCamera.fetch.gameObject.AddComponent<FlightEVA>();
+            FlightEVA.fetch.Spawn = GoEVA;
+            KerbalEVA.Board = Board;
+            // Research runs in games with science.
+            ResearchAndDevelopment.Instance = HighLogic.CurrentGame.Mode == Game.Modes.SANDBOX ? null
+                : FlightCamera.fetch.gameObject.AddComponent<ResearchAndDevelopment>();
             foreach (Part p in Craft.parts) foreach (PartModule m in p.Modules) m.OnStart(StartState.Landed);
             FlightGlobals.ready = true;
         }
 
-        /// <summary>Starts a new game straight into a flight at a point, and returns the mod's live world.</summary>
-        public static FaunaWorld Fly(double lat, double lon)
+        /// <summary>Starts a new science game straight into a flight at a point, with a craft of those parts, and returns the mod's live world.</summary>
+        public static FaunaWorld Fly(double lat, double lon, params string[] parts)
         {
             Load();
             Lat = lat; Lon = lon;
-            Game g = GamePersistence.CreateNewGame("example", Game.Modes.SANDBOX, null, "", GameScenes.FLIGHT, EditorFacility.None);
+            flyParts = parts;
+            Game g = GamePersistence.CreateNewGame("example", Game.Modes.SCIENCE_SANDBOX, null, "", GameScenes.FLIGHT, EditorFacility.None);
             g.Start();
             Frames(1);
             return FaunaWorld.Instance;

@@ -281,6 +281,16 @@ public class FlightCamera : MonoBehaviour
     public void SetFoV(float fov) { FieldOfView = fov; if (mainCamera != null) mainCamera.fieldOfView = fov; }
     public void DeactivateUpdate() => updateActive = false;
     public void ActivateUpdate() => updateActive = true;
+
+    /// <summary>While its own update runs, it stays behind and above the active vessel.</summary>
+    void LateUpdate()
+    {
+        Vessel v = FlightGlobals.ActiveVessel;
+        if (!updateActive || v == null || v.mainBody == null) return;
+        Vector3 up = (Vector3)(v.GetWorldPos3D() - v.mainBody.position).normalized;
+        transform.position = (Vector3)v.GetWorldPos3D() + up * 3 - Vector3.ProjectOnPlane(v.transform.forward, up).normalized * 10;
+        transform.rotation = Quaternion.LookRotation((Vector3)v.GetWorldPos3D() - transform.position, up);
+    }
 }
 
 public static class FlightDriver
