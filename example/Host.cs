@@ -183,10 +183,10 @@ namespace KerbinFauna.Example
                     string n = p.GetValue("part");
                     MakePart(n.Contains('_') ? n.Substring(0, n.LastIndexOf('_')) : n, Craft);
                 }
-                Craft.crew.AddRange(HighLogic.CurrentGame.CrewRoster.Crew.Take(1));
                 craftFile = null;
             }
             else foreach (string n in flyParts) MakePart(n, Craft);
+            Craft.crew.AddRange(HighLogic.CurrentGame.CrewRoster.Crew.Take(1));
             Craft.rootPart = Craft.parts.FirstOrDefault();
             Craft.Land(Kerbin, Lat, Lon);
             FlightGlobals.SetActiveVessel(Craft);

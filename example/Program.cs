@@ -9,6 +9,7 @@ namespace KerbinFauna.Example
     {
         static void Main(string[] args)
         {
+            UnityEngine.Debug.Out = null;
             if (args.Length > 0 && args[0] == "session") { Session(args.Length > 1 ? args[1] : null); return; }
             FaunaWorld w = Host.Fly(0, 0.2);
             Console.WriteLine(w.TestCatalogue());
@@ -39,6 +40,113 @@ namespace KerbinFauna.Example
                                   + ", eating " + w.TestCount(Logic.AnimalState.Eat) + "; " + w.TestStates("strider", striders));
             }
             Console.WriteLine("Deaths recorded: " + string.Join(", ", FaunaScenario.Deaths.Keys));
+            Cameras();
+        }
+
+        /// <summary>A craft with a field camera beside a herd: the player aims, zooms, shoots, keeps and transmits; then goes out on EVA.</summary>
+        static void Cameras()
+        {
+            FaunaWorld w = Host.Fly(0, 0.5, "pod", "kfFieldCamera");
+            Host.Frames(3);
+            Vector3d strider = w.TestNearestAnimal("strider", Host.Craft.GetWorldPos3D());
+            Vector3d back = Vector3d.Exclude((strider - Host.Kerbin.position).normalized, Host.Craft.GetWorldPos3D() - strider).normalized;
+            Host.Craft.Land(Host.Kerbin, Host.Kerbin.GetLatitude(strider + back * 35), Host.Kerbin.GetLongitude(strider + back * 35));
+            var cam = Host.Craft.FindPartModuleImplementing<ModuleFaunaCamera>();
+            Console.WriteLine("\nField camera, 35 m from a strider; \"" + cam.Events["View"].guiName + "\" clicked");
+            cam.Events["View"].Invoke();
+            Host.Frames(0.1);
+            Aim(cam, w.TestNearestAnimal("strider", strider));
+            Zoom(2);
+            Host.Frames(1);
+            Aim(cam, w.TestNearestAnimal("strider", strider));
+            Click();
+            Console.WriteLine("  shot: " + FieldCameraView.LastLine + ", " + (FieldCameraView.LastShot.HeightFrac * 100).ToString("F0") + " % of the frame at "
+                              + FieldCameraView.LastShot.Distance.ToString("F0") + " m, moment " + FieldCameraView.LastMoment);
+            Console.WriteLine("  the camera holds " + Held(cam) + "; R&D has " + ResearchAndDevelopment.Instance.Science.ToString("F1") + " science");
+            Dialog("Keep");
+            cam.Events["Review"].Invoke();
+            Dialog("Transmit");
+            Console.WriteLine("  after transmitting: the camera holds " + Held(cam) + "; R&D has " + ResearchAndDevelopment.Instance.Science.ToString("F1") + " science");
+            cam.Tilt.Push(90);                               // up to the sky
+            Host.Frames(4);
+            Click();
+            Console.WriteLine("  aimed at the sky (EL " + cam.Tilt.Value.ToString("F0") + "): " + FieldCameraView.LastLine);
+            cam.Events["View"].Invoke();
+
+            // Jeb goes out with the digital camera in his inventory.
+            KerbalEVA kerbal = FlightEVA.fetch.spawnEVA(Host.Craft.GetVesselCrew()[0], Host.Craft.rootPart, Host.Craft.rootPart.airlock, true);
+            kerbal.part.FindModuleImplementing<ModuleInventoryPart>().StoreCargoPartAtSlot("kfDigitalCamera", 0);
+            Host.Frames(1.5);
+            var eye = kerbal.part.FindModuleImplementing<ModuleFaunaEyeCamera>();
+            Console.WriteLine("EVA: " + kerbal.vessel.vesselName + " carries the digital camera; \"Camera view\" offered " + eye.Events["View"].active);
+            eye.Events["View"].Invoke();
+            Host.Frames(0.1);
+            Zoom(2);
+            Vector3d up = (kerbal.vessel.GetWorldPos3D() - Host.Kerbin.position).normalized;
+            for (int k = 0; k < 100; k++)
+            {
+                Vector3 to = (Vector3)(w.TestNearestAnimal("strider", strider) + up * 0.9 - (Vector3d)eye.vessel.GetWorldPos3D());
+                Vector3 north = Vector3.ProjectOnPlane(Host.Kerbin.transform.up, (Vector3)up);
+                eye.Pan.Push(Mathf.DeltaAngle(eye.Pan.Target, Vector3.SignedAngle(north, Vector3.ProjectOnPlane(to, (Vector3)up), (Vector3)up)));
+                eye.Tilt.Push(Mathf.Atan2(Vector3.Dot(to, (Vector3)up), Vector3.ProjectOnPlane(to, (Vector3)up).magnitude) * Mathf.Rad2Deg - eye.Tilt.Target);
+                Host.Frames(0.02);
+            }
+            Click();
+            Console.WriteLine("  shot: " + FieldCameraView.LastLine + "; the helmet camera holds " + Held(eye));
+            Dialog("Keep");
+        }
+
+        /// <summary>The player drags with the right button until the head points at the target.</summary>
+        static void Aim(ModuleFaunaCamera cam, Vector3d at)
+        {
+            Input.MouseButtons[1] = true;
+            for (int k = 0; k < 150; k++)
+            {
+                Vector3 local = cam.part.transform.InverseTransformDirection((Vector3)(at - (Vector3d)cam.part.transform.position));
+                float s = cam.mouseDegrees * cam.Zoom.Fov / cam.Zoom.Fovs[0];
+                Input.Axes["Mouse X"] = (Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg - cam.Pan.Target) / s;
+                Input.Axes["Mouse Y"] = (Mathf.Atan2(local.y, new Vector2(local.x, local.z).magnitude) * Mathf.Rad2Deg - cam.Tilt.Target) / s;
+                Host.Frames(0.02);
+            }
+            Input.MouseButtons[1] = false;
+            Input.Axes["Mouse X"] = Input.Axes["Mouse Y"] = 0;
+            Console.WriteLine("  aimed by dragging: AZ " + cam.Pan.Value.ToString("F0") + ", EL " + cam.Tilt.Value.ToString("F0") + ", zoom " + cam.Zoom.Power.ToString("F1") + "x");
+        }
+
+        /// <summary>Clicks of the mouse wheel, each given time to take the lens in.</summary>
+        static void Zoom(int clicks)
+        {
+            for (int k = 0; k < clicks; k++)
+            {
+                Input.Axes["Mouse ScrollWheel"] = 1;
+                Host.Frames(0.02);
+                Input.Axes["Mouse ScrollWheel"] = 0;
+                Host.Frames(1);
+            }
+        }
+
+        /// <summary>A left click in the middle of the screen, then a moment for the picture to be kept.</summary>
+        static void Click()
+        {
+            Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2, 0);
+            Input.MouseButtonsDown[0] = true;
+            Host.Frames(0.02);
+            Input.MouseButtonsDown[0] = false;
+            Host.Frames(0.1);
+        }
+
+        static string Held(ModuleFaunaCamera cam) =>
+            cam.GetData().Length == 0 ? "nothing" : string.Join(", ", cam.GetData().Select(d => d.title + " (data " + d.dataAmount.ToString("F2") + ", worth "
+                + ResearchAndDevelopment.GetScienceValue(d.dataAmount, ResearchAndDevelopment.GetSubjectByID(d.subjectID)).ToString("F1") + ")"));
+
+        /// <summary>The open photo results: their text, and the button the player presses.</summary>
+        static void Dialog(string button)
+        {
+            foreach (PopupDialog d in UnityEngine.Object.FindObjectsOfType<PopupDialog>().Where(d => d.dialogToDisplay.name.StartsWith("kfPhotoResult")))
+            {
+                Console.WriteLine("  dialog \"" + d.dialogToDisplay.title + "\": " + string.Join(" | ", d.Elements.Select(e => e.text).Where(t => t != "")).Replace("\n", " ") + " -> " + button);
+                d.Click(button);
+            }
         }
 
         /// <summary>The mod's scripted session over the given scenes (the driver's own list when none), and its summary.</summary>
