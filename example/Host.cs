@@ -49,12 +49,26 @@ namespace KerbinFauna.Example
             loaded = true;
             GameDatabase.Instance.LoadDirectory(GameData());
             HighLogic.AddMod(typeof(FaunaWorld).Assembly);
-            HighLogic.SceneLoading += s => { if (s == GameScenes.FLIGHT) BuildFlight(); };
+            HighLogic.SceneLoading += s =>
+            {
+                // Research runs in games with science, in every scene.
+                ResearchAndDevelopment.Instance = HighLogic.CurrentGame == null || HighLogic.CurrentGame.Mode == Game.Modes.SANDBOX ? null
+                    : ResearchAndDevelopment.Instance ?? Kept("R&D").AddComponent<ResearchAndDevelopment>();
+                if (s == GameScenes.FLIGHT) BuildFlight();
+                if (s == GameScenes.SPACECENTER) new GameObject("R&D building").AddComponent<RnDBuilding>();
+                if (s == GameScenes.EDITOR) (KSP.UI.Screens.EditorPartList.Instance = new GameObject("part list").AddComponent<KSP.UI.Screens.EditorPartList>()).Refresh();
+            };
             FlightDriver.Launch = (craft, flag, site, crew) => { craftFile = craft; HighLogic.LoadScene(GameScenes.FLIGHT); };
 
             PartLoader.Instance = Kept("PartLoader").AddComponent<PartLoader>();
             foreach (ConfigNode p in GameDatabase.Instance.GetConfigNodes("PART"))
-                PartLoader.Instance.loadedParts.Add(new AvailablePart { name = p.GetValue("name"), title = p.GetValue("title"), category = p.GetValue("category"), partConfig = p });
+            {
+                var info = new AvailablePart { name = p.GetValue("name"), title = p.GetValue("title"), category = p.GetValue("category"), partConfig = p };
+                PartLoader.Instance.loadedParts.Add(info);
+                info.partPrefab = MakePart(info.name, null);        // the prefab: built once, never live
+                info.partPrefab.gameObject.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(info.partPrefab.gameObject);
+            }
 
             Kerbin = Kept("Kerbin").AddComponent<CelestialBody>();
             Kerbin.bodyName = Kerbin.displayName = "Kerbin";
@@ -98,9 +112,11 @@ namespace KerbinFauna.Example
             AvailablePart info = PartLoader.getPartInfoByName(name) ?? new AvailablePart { name = name, title = name };
             Part p = new GameObject(name).AddComponent<Part>();
             p.partInfo = info;
+            if (float.TryParse(info.partConfig?.GetValue("mass"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float mass)) p.mass = mass;
+            p.attachRules.srfAttach = info.partConfig?.GetValue("attachRules")?.Split(',').ElementAtOrDefault(1)?.Trim() == "1";
             p.vessel = v;
-            p.transform.SetParent(v.transform, false);
-            Transform model = new GameObject("model").transform;
+            if (v != null) p.transform.SetParent(v.transform, false);
+            Transform model = new GameObject("model", typeof(MeshFilter), typeof(MeshRenderer)).transform;   // blank art
             model.SetParent(p.transform, false);
             // The head's two joints side by side: the camera module turns the tilt joint by the pan too.
             new GameObject("pan").transform.SetParent(model, false);
@@ -116,7 +132,7 @@ namespace KerbinFauna.Example
                 Type t = typeof(FaunaWorld).Assembly.GetType("KerbinFauna." + m.GetValue("name")) ?? typeof(PartModule).Assembly.GetType(m.GetValue("name"));
                 if (t != null) AddModule(p, t, m);   // another mod's module is not here
             }
-            v.parts.Add(p);
+            v?.parts.Add(p);
             return p;
         }
 
@@ -196,9 +212,6 @@ namespace KerbinFauna.Example
             FlightEVA.fetch = FlightCamera.fetch.gameObject.AddComponent<FlightEVA>();
             FlightEVA.fetch.Spawn = GoEVA;
             KerbalEVA.Board = Board;
-            // Research runs in games with science.
-            ResearchAndDevelopment.Instance = HighLogic.CurrentGame.Mode == Game.Modes.SANDBOX ? null
-                : FlightCamera.fetch.gameObject.AddComponent<ResearchAndDevelopment>();
             foreach (Part p in Craft.parts) foreach (PartModule m in p.Modules) m.OnStart(StartState.Landed);
             FlightGlobals.ready = true;
         }

@@ -41,6 +41,9 @@ namespace KerbinFauna.Example
             }
             Console.WriteLine("Deaths recorded: " + string.Join(", ", FaunaScenario.Deaths.Keys));
             Cameras();
+            Api();
+            SaveAndBestiary();
+            Settings();
         }
 
         /// <summary>A craft with a field camera beside a herd: the player aims, zooms, shoots, keeps and transmits; then goes out on EVA.</summary>
@@ -94,6 +97,71 @@ namespace KerbinFauna.Example
             Click();
             Console.WriteLine("  shot: " + FieldCameraView.LastLine + "; the helmet camera holds " + Held(eye));
             Dialog("Keep");
+        }
+
+        /// <summary>Another mod's calls in the same flight: the API's version, a threat, the nearest animal and a bite.</summary>
+        static void Api()
+        {
+            FaunaWorld w = FaunaWorld.Instance;
+            CelestialBody k = Host.Kerbin;
+            Console.WriteLine("\nFaunaApi version " + FaunaApi.Version);
+            FaunaApi.Eaten += (species, predator, at) => Console.WriteLine("  Eaten event: a " + species + " taken by " + predator);
+            w.TestHerdCentre(1, Host.Craft.GetWorldPos3D(), out string species, out Vector3d centre);
+            Console.WriteLine("  a herd before a threat: " + w.TestStates(species, centre));
+            FaunaApi.Threaten(k, centre, 200, 20);
+            Host.Frames(1);
+            Console.WriteLine("  1 s after Threaten at its centre: " + w.TestStates(species, centre));
+            FaunaApi.FindNearest(k, Host.Craft.GetWorldPos3D(), 3000, out Vector3d at, out double kg);
+            Console.WriteLine("  FindNearest within 3 km of the craft: an animal of " + kg.ToString("F0") + " kg, " + (at - Host.Craft.GetWorldPos3D()).magnitude.ToString("F0") + " m off");
+            Console.WriteLine("  EatWithin 2 m of it by a sandworm: " + FaunaApi.EatWithin(k, at, 2, "a sandworm").ToString("F0") + " kg eaten");
+        }
+
+        /// <summary>The difficulty settings, changed in a running game, and the editor's part list under both photography settings.</summary>
+        static void Settings()
+        {
+            FaunaWorld w = Host.Fly(0, 0.5, "pod", "kfFieldCamera");
+            Host.Frames(3);
+            FaunaParams pars = HighLogic.CurrentGame.Parameters.CustomParams<FaunaParams>();
+            Console.WriteLine("\nSettings page \"" + pars.Title + "\": " + w.TestHerds(Host.Craft.GetWorldPos3D()).Count + " herds about");
+            pars.enabled = false;
+            Host.Frames(1);
+            Console.WriteLine("  Animals off: " + w.TestHerds(Host.Craft.GetWorldPos3D()).Count + " herds");
+            pars.enabled = true;
+            Host.Frames(1.5);
+            Console.WriteLine("  Animals on again: " + w.TestHerds(Host.Craft.GetWorldPos3D()).Count + " herds");
+            foreach (bool on in new[] { true, false })
+            {
+                pars.photography = on;
+                HighLogic.LoadScene(GameScenes.EDITOR);
+                Host.Frames(0.02);
+                var shown = KSP.UI.Screens.EditorPartList.Instance.Shown;
+                Console.WriteLine("  Wildlife photography " + (on ? "on" : "off") + ": the editor lists " + shown.Count + " of "
+                    + PartLoader.Instance.loadedParts.Count + " parts " + string.Join(", ", shown.Select(p => p.name)));
+            }
+            pars.photography = true;
+        }
+
+        /// <summary>A game with deaths and Bestiary entries saved, loaded again at the space centre, and the Bestiary opened there.</summary>
+        static void SaveAndBestiary()
+        {
+            KSPUtil.ApplicationRootPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "kerbinfauna-example");
+            GamePersistence.SaveGame(HighLogic.CurrentGame, "persistent", "example", SaveMode.OVERWRITE);
+            ConfigNode saved = HighLogic.CurrentGame.ToNode().GetNodes("SCENARIO").First(n => n.GetValue("name") == "FaunaScenario");
+            Console.WriteLine("\nSaved: " + saved.GetNodes("DEATH").Length + " DEATH and " + saved.GetNodes("BESTIARY").Length + " BESTIARY nodes, moments: "
+                + string.Join(", ", saved.GetValues("moment")));
+            Game g = GamePersistence.LoadGame("persistent", "example");
+            g.startScene = GameScenes.SPACECENTER;
+            g.Start();
+            Host.Frames(0.1);
+            Console.WriteLine("Loaded at the space centre: " + FaunaScenario.Deaths.Count + " deaths; the Bestiary knows "
+                + string.Join("; ", Bestiary.Entries.Select(e => e.Key + " (met " + string.Join("/", e.Value.Met) + (e.Value.Camera ? ", camera" : "") + (e.Value.InPerson ? ", in person" : "") + ")")));
+            GameEvents.onGUIRnDComplexSpawn.Fire();          // the player opens the R&D complex
+            PopupDialog button = UnityEngine.Object.FindObjectsOfType<PopupDialog>().First(d => d.dialogToDisplay.name == "kfBestiaryButton");
+            button.Click("Bestiary");
+            PopupDialog book = UnityEngine.Object.FindObjectsOfType<PopupDialog>().First(d => d.dialogToDisplay.name == "kfBestiary");
+            Console.WriteLine("The Bestiary:");
+            foreach (DialogGUIBase e in book.Elements.Where(e => e is DialogGUILabel && e.text != "" && !e.text.Contains(">?<") && !e.text.Contains(">(")))
+                Console.WriteLine("  " + System.Text.RegularExpressions.Regex.Replace(e.text, "<[^>]*>", "").Replace("\n", " / "));
         }
 
         /// <summary>The player drags with the right button until the head points at the target.</summary>
