@@ -209,6 +209,7 @@ namespace KerbinFauna.Example
             FlightCamera.fetch = new GameObject("FlightCamera").AddComponent<FlightCamera>();
             FlightCamera.fetch.mainCamera = Camera.main = FlightCamera.fetch.gameObject.AddComponent<Camera>();
             CameraManager.Instance = FlightCamera.fetch.gameObject.AddComponent<CameraManager>();
+            FloatingOrigin.fetch = FlightCamera.fetch.gameObject.AddComponent<FloatingOrigin>();
             FlightEVA.fetch = FlightCamera.fetch.gameObject.AddComponent<FlightEVA>();
             FlightEVA.fetch.Spawn = GoEVA;
             KerbalEVA.Board = Board;

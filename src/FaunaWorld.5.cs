@@ -511,9 +511,6 @@ namespace KerbinFauna
             return best;
         }
 
-        int jn;
-        float jworst, jturn;
-
         /// <summary>
         /// One frame's sample of how the animal of a species nearest a point is drawn: the change
         /// of its step from the last frame's, in place and in turn, and any switch of clip.

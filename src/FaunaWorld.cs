@@ -74,6 +74,8 @@ namespace KerbinFauna
         Quaternion jq1, jq2;
         Vector3 jp1, jp2;
         string jclip;
+        int jn;
+        float jworst, jturn;
 
         internal static void CardPicture(SpeciesDef s, int w, int h, out Texture2D full, out Texture2D sil)
         {
