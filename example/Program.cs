@@ -29,15 +29,17 @@ namespace KerbinFauna.Example
             Host.Frames(120);
             Herds(w, "2 min after the engine stopped");
 
-            // Two hungry filins are set down 40 m from the nearest striders, and hunt.
-            Vector3d striders = w.TestNearestAnimal("strider", Host.Craft.GetWorldPos3D());
-            w.TestSpawn("filin", striders + Host.Craft.transform.right * 40, 2);
-            Console.WriteLine("Two filins placed 40 m from the striders; " + w.TestMakeHungry() + " predator herds made hungry");
+            // Night on the far side of Kerbin: two hungry filins are set down 40 m from the nearest gloamers, and hunt.
+            w = Host.Fly(0, 179.8);
+            Host.Frames(3);
+            Vector3d gloamers = w.TestNearestAnimal("gloamer", Host.Craft.GetWorldPos3D());
+            w.TestSpawn("filin", gloamers + Host.Craft.transform.right * 40, 2);
+            Console.WriteLine("Night, far side: two filins placed 40 m from the gloamers; " + w.TestMakeHungry() + " predator herds made hungry");
             for (int s = 0; s < 300 && FaunaScenario.Deaths.Count == 0; s += 10)
             {
                 Host.Frames(10);
                 Console.WriteLine("  " + (s + 10) + " s: stalking " + w.TestCount(Logic.AnimalState.Stalk) + ", chasing " + w.TestCount(Logic.AnimalState.Chase)
-                                  + ", eating " + w.TestCount(Logic.AnimalState.Eat) + "; " + w.TestStates("strider", striders));
+                                  + ", eating " + w.TestCount(Logic.AnimalState.Eat) + "; " + w.TestStates("gloamer", gloamers));
             }
             Console.WriteLine("Deaths recorded: " + string.Join(", ", FaunaScenario.Deaths.Keys));
             Cameras();

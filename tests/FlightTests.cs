@@ -64,6 +64,7 @@ namespace KerbinFauna.Tests
             eco.Add(prey, strider, null, 0, 0);
             eco.Add(hunter, filin, null, 60, 0);
             hunter.Hunger = 0;
+            prey.Daylight = hunter.Daylight = 0;             // the filin hunts by night
             SpeciesDef by = null;
             eco.Killed = (m, i, s) => by = s;
             for (double t = 0; t < 600 && by == null; t += 0.1) eco.Step(0.1, t);
