@@ -170,20 +170,22 @@ namespace KerbinFauna.Example
         /// <summary>Birds and fish by the coast. Without compute shaders the code draws fliers and swimmers as herds.</summary>
         static void FlocksAndSchools()
         {
-            FaunaWorld w = Host.Fly(0, 0.1, "pod");
+            FaunaWorld w = Host.Fly(25, 0.1, "pod");
             Host.Frames(3);
             Vector3d craft = Host.Craft.GetWorldPos3D();
-            Console.WriteLine("\nFlocks and schools, compute shaders " + SystemInfo.supportsComputeShaders + ":");
+            Console.WriteLine("\nFlocks and schools at 25 degrees north, compute shaders " + SystemInfo.supportsComputeShaders + ":");
             Console.WriteLine("  TestFlock, sending the nearest flock down: " + w.TestFlock(craft, out _, out _, true, 0));
             Console.WriteLine("  TestSchool: " + w.TestSchool(craft, craft, out _));
             Console.WriteLine("  trees within 500 m (no Parallax here): " + ParallaxTrees.Near(craft, 500).Count + "; drawn ground under the craft: "
                 + (DrawnGround.Sample(Host.Kerbin, Host.Craft.latitude, Host.Craft.longitude, out _, out _) ? "found" : "none built") + "; " + DrawnGround.Tree(Host.Kerbin, Host.Craft.latitude, Host.Craft.longitude));
             w.TestHerdCentre(0, craft, out _, out Vector3d birds, "flitter");
             FaunaApi.Threaten(Host.Kerbin, birds, 100, 5);        // something flushes the flitters
+            Console.WriteLine("  a flitter migration past the craft: " + w.TestMigrate("flitter", craft, 600, 100));
             for (int k = 0; k < 5; k++)
             {
                 Console.WriteLine("  " + (k * 15) + " s: " + string.Join("; ", new[] { "flitter", "lumenfin" }.Select(sp =>
                     w.TestHerds(craft).FirstOrDefault(l => l.StartsWith(sp)))));
+                Console.WriteLine("        " + w.TestSwarm(craft, false));
                 Host.Frames(15);
             }
         }

@@ -39,6 +39,22 @@ namespace KerbinFauna.Tests
             Assert.All(fish.A, a => Assert.True(Herd.Dist(a.X - cx, a.Y - cy) < 2 * fish.S.Spread));
         }
 
+        [Fact]
+        public void AMigrationFliesTowardTheEquatorButNotAtIt()
+        {
+            FaunaWorld w = Host.Fly(0, 0.3);
+            Assert.EndsWith("is at the equator here)", w.TestMigrate("flitter", Host.Craft.GetWorldPos3D(), 600, 0));
+            Assert.EndsWith("has no migrationFlock)", w.TestMigrate("strider", Host.Craft.GetWorldPos3D(), 600, 0));
+            w = Host.Fly(25, 0.3);
+            Vector3d craft = Host.Craft.GetWorldPos3D();
+            Assert.Equal("swarm sent", w.TestMigrate("flitter", craft, 600, 0));
+            Vector3d before = w.TestSwarmFlock(0, craft);
+            Host.Frames(10);
+            Vector3d after = w.TestSwarmFlock(0, craft);
+            Assert.Equal(90, (after - before).magnitude, 0);                  // 9 m/s for 10 s
+            Assert.True(Host.Kerbin.GetLatitude(after) < Host.Kerbin.GetLatitude(before));
+        }
+
         static Transform Bone(string name, Transform parent, float x, float y, float z)
         {
             Transform t = new GameObject(name).transform;
