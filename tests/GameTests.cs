@@ -30,13 +30,23 @@ namespace KerbinFauna.Tests
             Assert.True(Bestiary.Entries["bul"].Camera);
             Assert.Equal("a bul", Bestiary.Entries["bul"].Note);
             Assert.Contains("Kerbin:Kill", Bestiary.Moments);
+        }
 
-            // at the space centre the R&D complex offers the book, whose cards come from the catalogue and the entries
+        [Fact]
+        public void TheRnDComplexOpensTheBestiaryWithItsCards()
+        {
+            FaunaWorld w = Host.Fly(0, 0.5);
+            Bestiary.Entries.Clear();
+            Bestiary.Photographed(w.TestSpecies("bul"), "Camera", "Highlands", "a bul");
+            Bestiary.Met(w.TestSpecies("strider"), "Grasslands");
+            HighLogic.LoadScene(GameScenes.SPACECENTER);
+            Host.Frames(0.02);
             GameEvents.onGUIRnDComplexSpawn.Fire();
             Dialog("kfBestiaryButton").Click("Bestiary");
             var texts = Dialog("kfBestiary").Elements.Select(e => e.text).ToList();
-            Assert.Contains(texts, t => t.Contains("15 species, ") && t.EndsWith(" 1 photographed"));
+            Assert.Contains(texts, t => t.EndsWith("15 species, 2 met, 1 photographed"));
             Assert.Contains(texts, t => t.Contains("<b>Bul</b>") && t.Contains("a bul"));
+            Assert.Contains(texts, t => t.Contains("<b>Unknown</b>") && t.Contains("Met: Grasslands"));
             GameEvents.onGUIRnDComplexDespawn.Fire();
         }
 
@@ -61,12 +71,20 @@ namespace KerbinFauna.Tests
             GameEvents.onGUIRnDComplexSpawn.Fire();
             Assert.Null(Dialog("kfBestiaryButton"));
             GameEvents.onGUIRnDComplexDespawn.Fire();
+        }
+
+        [Fact]
+        public void TheEditorHidesTheCameraPartsWithoutPhotography()
+        {
+            Host.Fly(0, 0.5);
+            FaunaParams pars = HighLogic.CurrentGame.Parameters.CustomParams<FaunaParams>();
             foreach (bool on in new[] { false, true })
             {
                 pars.photography = on;
                 HighLogic.LoadScene(GameScenes.EDITOR);
                 Host.Frames(0.02);
-                Assert.Equal(on ? 3 : 0, KSP.UI.Screens.EditorPartList.Instance.Shown.Count);
+                Assert.Equal(on ? new[] { "kfFieldCamera", "kfHDCamera", "kfDigitalCamera" } : new string[0],
+                             KSP.UI.Screens.EditorPartList.Instance.Shown.Select(p => p.name));
             }
         }
 
