@@ -257,20 +257,8 @@ namespace KerbinFauna
         {
             // If no living animal of the species is found, the input point itself comes back. Only
             // standing herds are searched, and names must match exactly.
-            var best = to;
-            var bestSq = double.MaxValue;
-            foreach (var live in herds)
-            {
-                if (live.sp.Name != species) continue;
-                for (var i = 0; i < live.herd.A.Length; i++)
-                {
-                    if (!live.herd.A[i].Alive) continue;
-                    var p = AnimalWorld(live, i);
-                    var d = (p - to).sqrMagnitude;
-                    if (d < bestSq) { bestSq = d; best = p; }
-                }
-            }
-            return best;
+            var h = NearestOf(species, to, out var i);
+            return h != null ? AnimalWorld(h, i) : to;
         }
 
         /// <summary>Where a live herd's living animals are on average; its origin when none is left.</summary>
@@ -293,9 +281,8 @@ namespace KerbinFauna
         {
             var c = CultureInfo.InvariantCulture;
             var lines = new List<string>();
-            foreach (var h in herds.OrderBy(l => (Centre(l) - from).magnitude))
+            foreach (var (h, at) in herds.Select(l => (l, Centre(l))).OrderBy(p => (p.Item2 - from).magnitude))
             {
-                var at = Centre(h);
                 lines.Add(h.sp.Name + " herd " + (at - from).magnitude.ToString("F0", c) + " m off at " +
                              h.body.GetLatitude(at).ToString("F4", c) + ", " + h.body.GetLongitude(at).ToString("F4", c) + ": " +
                              h.herd.AliveCount + " of " + h.herd.A.Length + " alive (" + States(h) + ")");
@@ -356,25 +343,28 @@ namespace KerbinFauna
         /// <summary>How far the nearest living land animal is from a point; infinity when there is none.</summary>
         internal double TestNearestAnimal(Vector3d to)
         {
-            var best = double.PositiveInfinity;
-            foreach (var h in herds.Where(l => l.sp.Stats.Medium == Medium.Land))
-                for (var i = 0; i < h.herd.A.Length; i++)
-                    if (h.herd.A[i].Alive) best = Math.Min(best, (AnimalWorld(h, i) - to).magnitude);
-            return best;
+            Nearest(l => l.sp.Stats.Medium == Medium.Land, to, out _, out var d);
+            return d;
         }
 
         /// <summary>The living animal of a species nearest a point: its herd and index, or null.</summary>
-        LiveHerd NearestOf(string species, Vector3d to, out int index)
+        LiveHerd NearestOf(string species, Vector3d to, out int index) => Nearest(l => l.sp.Name == species, to, out index, out _);
+
+        /// <summary>
+        /// The living animal nearest a point among the herds that pass: its herd and index, or null,
+        /// and its distance, infinity when there is none.
+        /// </summary>
+        LiveHerd Nearest(Func<LiveHerd, bool> which, Vector3d to, out int index, out double distance)
         {
             LiveHerd best = null;
             index = -1;
-            var bestD = double.MaxValue;
-            foreach (var h in herds.Where(l => l.sp.Name == species))
+            distance = double.PositiveInfinity;
+            foreach (var h in herds.Where(which))
                 for (var i = 0; i < h.herd.A.Length; i++)
                 {
                     if (!h.herd.A[i].Alive) continue;
                     var d = (AnimalWorld(h, i) - to).magnitude;
-                    if (d < bestD) { bestD = d; best = h; index = i; }
+                    if (d < distance) { distance = d; best = h; index = i; }
                 }
             return best;
         }
@@ -499,16 +489,9 @@ namespace KerbinFauna
         /// <summary>How far the nearest living animal a hunter takes is from a point, and where it is.</summary>
         internal double TestNearestPrey(SpeciesDef hunter, Vector3d from, out Vector3d prey)
         {
-            prey = from;
-            var best = double.MaxValue;
-            foreach (var h in herds.Where(l => Ecosystem.Hunts(hunter, l.sp)))
-                for (var i = 0; i < h.herd.A.Length; i++)
-                {
-                    if (!h.herd.A[i].Alive) continue;
-                    var p = AnimalWorld(h, i);
-                    if ((p - from).magnitude < best) { best = (p - from).magnitude; prey = p; }
-                }
-            return best;
+            var h = Nearest(l => Ecosystem.Hunts(hunter, l.sp), from, out var i, out var d);
+            prey = h != null ? AnimalWorld(h, i) : from;
+            return d;
         }
 
         /// <summary>
