@@ -744,7 +744,7 @@ namespace KerbinFauna
         float hopsDue;
 
         /// <summary>Sends a landing or landed flock back into the air.</summary>
-        public void ScareUp() { if (Now != Mode.Flying) { flushed = false; Now = Mode.Flying; ModeLeft = 25 + 35 * (float)rng.NextDouble(); } }
+        public void ScareUp() { if (Now != Mode.Flying) { flushed = true; Now = Mode.Flying; ModeLeft = 25 + 35 * (float)rng.NextDouble(); } }
 
         /// <summary>
         /// Order matters: the mode changes first, using Alive and Grounded from the last summary;

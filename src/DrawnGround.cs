@@ -49,6 +49,7 @@ namespace KerbinFauna
             if (q == null) { NoQuad++; return false; }
 
             // Where the ray actually falls on that leaf.
+            int missed = Missed;
             if (Hit(b, q, up, frame, out alt, out normal)) return true;
 
             // Not within the quad itself: try the leaves around it as well.
@@ -58,8 +59,8 @@ namespace KerbinFauna
                 // lands back on q is skipped.
                 var lq = lin != null ? Leaf(lin, onFace) : null;
                 // Hit adds to Missed whenever its rings find no triangle, so a neighbour's success
-                // takes one back.
-                if (lq != null && lq != q && Hit(b, lq, up, frame, out alt, out normal)) { Missed--; return true; }
+                // puts back the count from before this lookup.
+                if (lq != null && lq != q && Hit(b, lq, up, frame, out alt, out normal)) { Missed = missed; return true; }
             }
             return false;
         }
@@ -70,7 +71,8 @@ namespace KerbinFauna
         public static string Tree(CelestialBody b, double lat, double lon)
         {
             var pqs = b.pqsController;
-            var frame = Frame(pqs);
+            var frame = pqs != null && pqs.quads != null ? Frame(pqs) : null;
+            if (frame == null) return "tree: no terrain quads";
             Vector3d wp = b.GetWorldSurfacePosition(lat, lon, 0);
             Vector3d up = ((Vector3d)frame.InverseTransformDirection(((Vector3d)(wp - b.position)).normalized)).normalized;
 

@@ -308,7 +308,8 @@ namespace KerbinFauna
 					// The search is repeated once, because the new latitude changes H. minLat =
 					// |lat| keeps the second search from drifting toward the equator. |h| > 1
 					// means no such hour exists at that latitude, so the first spot is kept.
-					if (Math.Abs(h) > 1 || !Find(w, kerbin, sp, sun + Math.Acos(h) * 180 / Math.PI, out lat, out lon, Math.Abs(lat), also)) break;
+					if (Math.Abs(h) > 1 || !Find(w, kerbin, sp, sun + Math.Acos(h) * 180 / Math.PI, out double la, out double lo, Math.Abs(lat), also)) break;
+					lat = la; lon = lo;
 				}
 			// Fixed coordinates used by these three scenes, overriding the search.
 			if (id == "film_perch" || id == "film_roost" || id == "diag_stray") { lat = -0.22; lon = -74.808; }

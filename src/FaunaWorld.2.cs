@@ -156,7 +156,7 @@ namespace KerbinFauna
       int left = 400000;
       // Among heavy models the clips are taken in order until the budget runs out; the
       // unbaked ones keep the idle pose in the far tier.
-      if (poses == 0) games.Sort((x, y) => v.flips[x].length.CompareTo(v.flips[y].length));
+      if (poses == 0) games.Sort((x, y) => pa[x].length.CompareTo(pa[y].length));
       var skip = new List<string>();
       foreach (var clip in games.ToArray())
       {

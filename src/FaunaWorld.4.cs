@@ -179,9 +179,9 @@ namespace KerbinFauna
                 > limit + 2f * flock.HomeRadius) return;
             float reach = flock.HomeRadius + 100f;
             Matrix4x4 toLocal = toWorld.inverse;
-            // Craft fill the buffer first, and predators append until it is full. Passing false
-            // lets CraftThreats drop craft high above the ground.
-            int threats = CraftThreats(flock, h.body, toLocal, reach, false);
+            // Craft fill the buffer first, and predators append until it is full. A flock on the
+            // ground lets CraftThreats drop craft high above the ground.
+            int threats = CraftThreats(flock, h.body, toLocal, reach, flock.Now == BirdFlock.Mode.Flying);
             // and the predators of this body out of the water within reach of the flock,
             // each a threat sized by its length
             foreach (LiveHerd w in herds)

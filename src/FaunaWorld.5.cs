@@ -78,8 +78,9 @@ namespace KerbinFauna
                 // The point is placed at the eye's own altitude, so the distance ignores any
                 // height difference. Flocks are made inside 1500 m and dropped beyond 2500 m, and
                 // the gap keeps a migrant near one edge from switching state on alternate frames.
+                // A roost has no swarm definition to make a flock from, so once dropped it stays a point.
                 var off = (b.GetWorldSurfacePosition(g.lat, g.lon, b.GetAltitude(eye)) - eye).magnitude;
-                if (off < 1500) Make(w, g);
+                if (off < 1500 && w.def != null) Make(w, g);
                 return off < 6000;
             }
 
@@ -92,7 +93,7 @@ namespace KerbinFauna
                 // The point takes the flock's latest lat/lon, so the route continues from where
                 // the flock actually flew and not from where the point was handed over.
                 g.lat = b.GetLatitude(centre); g.lon = b.GetLongitude(centre);
-                g.flock.Dispose(); g.flock = null;
+                g.flock.Dispose(); g.frame.flock = g.flock = null;
                 return true;
             }
 
@@ -129,7 +130,7 @@ namespace KerbinFauna
             flock.ModeLeft = float.MaxValue;
             flock.HomeRadius = 200;
             flock.Regrid(1600, dir * 2000);
-            g.flock = flock;
+            g.frame.flock = g.flock = flock;
         }
 
         /// <summary>Every live flock about: the standing herds' and the ones swarms have in the air.</summary>

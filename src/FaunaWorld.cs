@@ -466,9 +466,10 @@ namespace KerbinFauna
                             if (mt != null && mt.shader != null && mt.shader.name == "Standard") mt.shader = creatureIX;
                 // The scale is read with the invariant culture, so "0.5" parses the same whatever
                 // the game's locale.
-                float sc = 1f;
-                if (m.Get("scale") != null)
-                    float.TryParse(m.Get("scale"), NumberStyles.Float, CultureInfo.InvariantCulture, out sc);
+                // A missing or unreadable scale is 1, and leaves the size correction below to act.
+                float sc;
+                bool ownScale = float.TryParse(m.Get("scale"), NumberStyles.Float, CultureInfo.InvariantCulture, out sc);
+                if (!ownScale) sc = 1f;
                 double[] rot = Catalogue.Vec(m.Get("rotation"));
                 // Euler angles in degrees are used only when exactly three values are given;
                 // otherwise there is no rotation.
@@ -523,7 +524,7 @@ namespace KerbinFauna
                 Vector3 ext = Extent(v.parts);
                 float longest = Mathf.Max(ext.x, ext.y, ext.z);
                 float biggest = (float)Math.Max(s.Width, Math.Max(s.Height, s.Length));
-                if (m.Get("scale") == null && longest > 0 && biggest > 0 &&
+                if (!ownScale && longest > 0 && biggest > 0 &&
                     (biggest / longest > 5 || longest / biggest > 5))
                 {
                     sc = biggest / longest;

@@ -56,6 +56,8 @@ namespace KerbinFauna
         private float flash;            // The white flash of a shot, in seconds left
         private GUIStyle style;
         private bool capturing;         // The screenshot is being taken, so the overlay and the flash stay out of it
+        private Camera ui;              // The interface camera switched off for the capture, and whether it was on
+        private bool uiWas;
 
         /// For the test mode: what has actually been photographed in flight, last, and what did it amount to.
         internal static SpeciesDef LastSpecies;
@@ -212,8 +214,8 @@ namespace KerbinFauna
         {
             // While capturing is set, OnGUI draws nothing and Shoot returns at once.
             capturing = true;
-            var ui = KSP.UI.UIMasterController.Instance != null ? KSP.UI.UIMasterController.Instance.uiCamera : null;
-            bool uiWas = ui != null && ui.enabled;
+            ui = KSP.UI.UIMasterController.Instance != null ? KSP.UI.UIMasterController.Instance.uiCamera : null;
+            uiWas = ui != null && ui.enabled;
             if (ui != null) ui.enabled = false;             // So the UI overlay, drawn later every frame, stays off
             yield return new WaitForEndOfFrame();           // Only then is the whole frame on the screen
 
@@ -351,6 +353,8 @@ namespace KerbinFauna
         {
             // A view that was retargeted and then replaced does not clear a newer one.
             if (view == this) view = null;
+            // A capture cut short by the view's end still gives the interface camera back.
+            if (capturing && ui != null) ui.enabled = uiWas;
             var fc = FlightCamera.fetch;
             // Nothing to give back if the flight camera was never taken.
             if (!taken || fc == null) return;

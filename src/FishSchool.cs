@@ -522,7 +522,7 @@ namespace KerbinFauna
             int[] drawn = DrawnNow();
             // The last level is reported as far. If Level dropped the far mesh's level, far holds
             // the coarsest remaining level instead.
-            far = drawn[drawn.Length - 1]; near = 0;
+            far = drawn.Length > 0 ? drawn[drawn.Length - 1] : 0; near = 0;
             for (int l = 0; l < drawn.Length - 1; l++) near += drawn[l];
         }
 

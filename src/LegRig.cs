@@ -39,6 +39,7 @@ namespace KerbinFauna
             foreach (string f in r.Feet) if (named.TryGetValue(f, out Transform ft)) feetBones.Add(ft.GetComponentsInChildren<Transform>(true));
             float[,] low = new float[24, feetBones.Count];
             AnimationState st = pa[walk];
+            if (st == null) return 0f;
             // Every other state is muted so each sample shows the walk alone at full weight.
             foreach (AnimationState s in pa) { s.enabled = false; s.weight = 0f; }
             st.enabled = true; st.weight = 1f;

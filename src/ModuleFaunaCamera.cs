@@ -341,7 +341,7 @@ namespace KerbinFauna
             if (!Ready) return false;
             // The offset is in tilt space, so the eye follows the lens as it moves.
             position = tiltT.TransformPoint(eyeOffset);
-            var fwd = tiltT.TransformDirection(tiltRest * Vector3.forward);
+            var fwd = tiltT.forward;
             var up = part.transform.up;
             // If forward is nearly parallel to the part's up, LookRotation has no defined roll, so
             // the tilt transform's up is used instead.

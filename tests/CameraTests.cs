@@ -41,6 +41,28 @@ namespace KerbinFauna.Tests
             Assert.EndsWith("striderCamera", d.subjectID);
             Assert.Equal(FieldCameraView.LastShot.Alert ? 0.3f : 0.6f, d.dataAmount, 3);
             Assert.True(ResearchAndDevelopment.GetScienceValue(d.dataAmount, ResearchAndDevelopment.GetSubjectByID(d.subjectID)) > 0);
+
+            // the view ending in the frame of a shot still gives the interface back
+            var ui = KSP.UI.UIMasterController.Instance = new GameObject("ui").AddComponent<KSP.UI.UIMasterController>();
+            ui.uiCamera = ui.gameObject.AddComponent<UnityEngine.Camera>();
+            FieldCameraView.TestShoot();
+            Assert.False(ui.uiCamera.enabled);
+            Object.Destroy(Object.FindObjectOfType<FieldCameraView>().gameObject);
+            Host.Frames(0.1);
+            KSP.UI.UIMasterController.Instance = null;
+            Assert.True(ui.uiCamera.enabled);
+        }
+
+        [Fact]
+        public void TheViewLooksAlongAHeadModelledTilted()
+        {
+            ModuleFaunaCamera cam = Camera(out _, "pod", "kfFieldCamera");
+            Transform tilt = cam.part.FindModelTransform("tilt");
+            tilt.localRotation = Quaternion.Euler(30, 0, 0);
+            cam.OnStart(StartState.Landed);
+            cam.Update();
+            Assert.True(cam.Eye(out _, out Quaternion look));
+            Assert.Equal(0, Vector3.Angle(look * Vector3.forward, tilt.forward), 1);
         }
 
         [Fact]

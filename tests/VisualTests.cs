@@ -84,6 +84,7 @@ namespace KerbinFauna.Tests
             LegRig rig = LegRig.Detect(probe, null, null, null);
             Assert.Equal(new[] { "FootBack.L", "FootBack.R", "FootFront.L", "FootFront.R" }, rig.Feet.OrderBy(f => f, StringComparer.Ordinal));
             Assert.Null(LegRig.Detect(probe, null, null, new[] { "FootFront.L", "Nothing" }));   // fewer than two named feet
+            Assert.Equal(0f, LegRig.StandPhase(probe, probe.AddComponent<Animation>(), "walk", "FootFront.L, FootBack.L"));   // no such clip
         }
 
         // A built quad of 15 x 15 vertices 100 m above the sphere, over latitudes and longitudes lat0..lat0+0.01, lon0..lon0+0.01.

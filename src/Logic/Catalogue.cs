@@ -336,17 +336,19 @@ namespace KerbinFauna.Logic {
             // A node with an empty Source gets no prefix.
             Warnings.Add((n.Source.Length > 0 ? n.Source + ": " : "") + what);
         }
-        private static void D(CfgNode n, string k, ref double v) {
+        private void D(CfgNode n, string k, ref double v) {
             string s = n.Get(k); double d;
             // Parsing uses the invariant culture, so "1.5" reads the same on every system locale
-            // and "1,5" fails. Failure leaves v untouched without a warning.
-            if (s != null && double.TryParse(s, NumberStyles.Float,
-                                             CultureInfo.InvariantCulture, out d)) v = d;
+            // and "1,5" fails. Failure warns and leaves v untouched.
+            if (s == null) return;
+            if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) v = d;
+            else Warn(n, n.Get("name") + ": " + k + " = " + s + " is not a number");
         }
-        private static void I(CfgNode n, string k, ref int v) {
+        private void I(CfgNode n, string k, ref int v) {
             string s = n.Get(k); int i;
-            if (s != null && int.TryParse(s, NumberStyles.Integer,
-                                          CultureInfo.InvariantCulture, out i)) v = i;
+            if (s == null) return;
+            if (int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out i)) v = i;
+            else Warn(n, n.Get("name") + ": " + k + " = " + s + " is not a whole number");
         }
         private void Enum<T>(CfgNode n, string k, ref T v) where T : struct {
             string s = n.Get(k); if (s == null) return;
