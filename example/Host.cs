@@ -235,6 +235,22 @@ namespace KerbinFauna.Example
             for (int i = 0; i < seconds / 0.02; i++) EngineLoop.Step(0.02f);
         }
 
+        /// <summary>The player drags with the right button until the head points at the target.</summary>
+        public static void Aim(ModuleFaunaCamera cam, Vector3d at)
+        {
+            Input.MouseButtons[1] = true;
+            for (int k = 0; k < 150; k++)
+            {
+                Vector3 local = cam.part.transform.InverseTransformDirection((Vector3)(at - (Vector3d)cam.part.transform.position));
+                float s = cam.mouseDegrees * cam.Zoom.Fov / cam.Zoom.Fovs[0];
+                Input.Axes["Mouse X"] = (Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg - cam.Pan.Target) / s;
+                Input.Axes["Mouse Y"] = (Mathf.Atan2(local.y, new Vector2(local.x, local.z).magnitude) * Mathf.Rad2Deg - cam.Tilt.Target) / s;
+                Host.Frames(0.02);
+            }
+            Input.MouseButtons[1] = false;
+            Input.Axes["Mouse X"] = Input.Axes["Mouse Y"] = 0;
+        }
+
         /// <summary>
         /// A game folder as the scripted session finds it: the mod's GameData with the flag file
         /// naming outDir (when given) and the scenes, and a stock one-part craft.

@@ -190,20 +190,10 @@ namespace KerbinFauna.Example
             }
         }
 
-        /// <summary>The player drags with the right button until the head points at the target.</summary>
+        /// <summary>The player drags the head onto the target, and the view says where it points.</summary>
         static void Aim(ModuleFaunaCamera cam, Vector3d at)
         {
-            Input.MouseButtons[1] = true;
-            for (int k = 0; k < 150; k++)
-            {
-                Vector3 local = cam.part.transform.InverseTransformDirection((Vector3)(at - (Vector3d)cam.part.transform.position));
-                float s = cam.mouseDegrees * cam.Zoom.Fov / cam.Zoom.Fovs[0];
-                Input.Axes["Mouse X"] = (Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg - cam.Pan.Target) / s;
-                Input.Axes["Mouse Y"] = (Mathf.Atan2(local.y, new Vector2(local.x, local.z).magnitude) * Mathf.Rad2Deg - cam.Tilt.Target) / s;
-                Host.Frames(0.02);
-            }
-            Input.MouseButtons[1] = false;
-            Input.Axes["Mouse X"] = Input.Axes["Mouse Y"] = 0;
+            Host.Aim(cam, at);
             Console.WriteLine("  aimed by dragging: AZ " + cam.Pan.Value.ToString("F0") + ", EL " + cam.Tilt.Value.ToString("F0") + ", zoom " + cam.Zoom.Power.ToString("F1") + "x");
         }
 

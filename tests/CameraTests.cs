@@ -27,13 +27,7 @@ namespace KerbinFauna.Tests
             Host.Craft.Land(Host.Kerbin, Host.Kerbin.GetLatitude(strider + back * 30), Host.Kerbin.GetLongitude(strider + back * 30));
             cam.View();
             cam.Zoom.In(); Host.Frames(1); cam.Zoom.In();
-            for (int k = 0; k < 150; k++)
-            {
-                Vector3 local = cam.part.transform.InverseTransformDirection((Vector3)(w.TestNearestAnimal("strider", strider) - (Vector3d)cam.part.transform.position));
-                cam.Pan.Push(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg - cam.Pan.Target);
-                cam.Tilt.Push(Mathf.Atan2(local.y, new Vector2(local.x, local.z).magnitude) * Mathf.Rad2Deg - cam.Tilt.Target);
-                Host.Frames(0.02);
-            }
+            Host.Aim(cam, w.TestNearestAnimal("strider", strider));
             FieldCameraView.TestShoot();
             Host.Frames(0.1);
 
