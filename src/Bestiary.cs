@@ -33,7 +33,7 @@ namespace KerbinFauna
     [KSPAddon(KSPAddon.Startup.SpaceCentre, false)]
     public sealed class Bestiary : MonoBehaviour
     {
-        private const float MetRange = 500f;
+        internal const float MetRange = 500f;
         /// <summary>
         /// Set by Start and cleared by OnDestroy only while it still points at this object; the
         /// static test hooks reach the dialogs through it.

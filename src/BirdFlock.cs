@@ -317,7 +317,7 @@ namespace KerbinFauna
         {
             // The limit is checked before any buffer is allocated, so a rejected count leaves
             // nothing to release.
-            if (count > 65536) throw new ArgumentException("BirdFlock: at most 65536 birds");
+            if (count > Logic.Migration.MaxBirds) throw new ArgumentException("BirdFlock: at most 65536 birds");
             Count = count; Body = body; ground = groundAt;
             Sight = Mathf.Max(8f, body * 25f);
             Spacing = body * 3f;

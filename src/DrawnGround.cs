@@ -38,7 +38,7 @@ namespace KerbinFauna
             if (frame == null) { NoPqs++; return false; }
             // The direction is taken into the local frame of the quads' parent, the same frame Hit
             // casts in.
-            Vector3d up = ((Vector3d)frame.InverseTransformDirection(((Vector3d)(wp - b.position)).normalized)).normalized;
+            Vector3d up = ((Vector3d)frame.InverseTransformDirection((wp - b.position).normalized)).normalized;
             var q = Nearest(pqs.quads, up);
             if (q == null) { NoQuad++; return false; }
             // Dividing by the dot product scales the direction so that its dot with the root
@@ -74,7 +74,7 @@ namespace KerbinFauna
             var frame = pqs != null && pqs.quads != null ? Frame(pqs) : null;
             if (frame == null) return "tree: no terrain quads";
             Vector3d wp = b.GetWorldSurfacePosition(lat, lon, 0);
-            Vector3d up = ((Vector3d)frame.InverseTransformDirection(((Vector3d)(wp - b.position)).normalized)).normalized;
+            Vector3d up = ((Vector3d)frame.InverseTransformDirection((wp - b.position).normalized)).normalized;
 
             // Every quad under the roots is counted with an explicit stack. Among the visible
             // ones, it keeps the quad whose positionPlanetRelative has the largest dot with the

@@ -1335,8 +1335,7 @@ namespace KerbinFauna
 		static void PointEye(ModuleFaunaEyeCamera c, Vector3d at)
 		{
 			// Does nothing if the camera has no eye position.
-			Vector3 eye; Quaternion rot;
-			if (!c.Eye(out eye, out rot)) return;
+			if (!c.Eye(out Vector3 eye, out _)) return;
 			Vector3 up = (eye - (Vector3)c.vessel.mainBody.position).normalized;
 			Vector3 to = (Vector3)(at - (Vector3d)eye);
 			Vector3 flat = Vector3.ProjectOnPlane(to, up);

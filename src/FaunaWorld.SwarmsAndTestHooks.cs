@@ -80,15 +80,15 @@ namespace KerbinFauna
                 // the gap keeps a migrant near one edge from switching state on alternate frames.
                 // A roost has no swarm definition to make a flock from, so once dropped it stays a point.
                 var off = (b.GetWorldSurfacePosition(g.lat, g.lon, b.GetAltitude(eye)) - eye).magnitude;
-                if (off < 1500 && w.def != null) Make(w, g);
-                return off < 6000;
+                if (off < Migration.MakeAt && w.def != null) Make(w, g);
+                return off < Migration.ForgetAt;
             }
 
             // The flock's centre is held in its own local frame and is carried into world space
             // through the frame built from the migrant's LiveHerd.
             var frame = SchoolFrame(g.frame);
             var centre = (Vector3d)frame.MultiplyPoint3x4(g.flock.Centre);
-            if ((centre - eye).magnitude > 2500)
+            if ((centre - eye).magnitude > Migration.DropAt)
             {
                 // The point takes the flock's latest lat/lon, so the route continues from where
                 // the flock actually flew and not from where the point was handed over.
@@ -474,13 +474,13 @@ namespace KerbinFauna
                 var live = h;
                 var one = idx[0];
                 at = group
-                    ? (Func<Vector3d>)(() =>
+                    ? () =>
                     {
                         var sum = Vector3d.zero; var n = 0;
                         for (var i = 0; i < live.herd.A.Length; i++)
                             if (live.herd.A[i].Alive && live.herd.A[i].State == state) { sum += AnimalWorld(live, i); n++; }
                         return n > 0 ? sum / n : Centre(live);
-                    })
+                    }
                     : () => AnimalWorld(live, one);
                 return true;
             }

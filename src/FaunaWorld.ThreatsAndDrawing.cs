@@ -371,7 +371,7 @@ namespace KerbinFauna
         /// species has none or the school shaders cannot run here.</summary>
         private FishSchool NewSchool(CelestialBody b, SpeciesDef s, double lat, double lon, int seed)
         {
-            int count = 0;
+            int count;
             // Only water species with a model that declares a positive integer "school" count get
             // a school.
             if (s.Stats.Medium != Medium.Water || s.Model == null

@@ -290,12 +290,12 @@ namespace KerbinFauna
                     // living animals, the loop stopping at the first one within 500 m.
                     if (hw.school != null || hw.flock != null)
                     {
-                        if ((bodyNow - vp).magnitude <= 500.0) near = 0;
+                        if ((bodyNow - vp).magnitude <= Bestiary.MetRange) near = 0;
                     }
                     else
                     {
                         for (int i = 0; i < hw.herd.A.Length && near < 0; i++)
-                            if (hw.herd.A[i].Alive && (AnimalWorld(hw, i) - vp).magnitude <= 500.0) near = i;
+                            if (hw.herd.A[i].Alive && (AnimalWorld(hw, i) - vp).magnitude <= Bestiary.MetRange) near = i;
                     }
                     if (near < 0) continue;
                     // the school is one body, whichever fish was nearest

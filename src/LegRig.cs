@@ -303,7 +303,7 @@ namespace KerbinFauna
             // the renderers are baked in the same order each time.
             for (int i = 0; i <= n; i++)
             {
-                a.normalizedTime = (float)i / (float)n;
+                a.normalizedTime = (float)i / n;
                 anim.Sample();
                 List<Vector3> v = new List<Vector3>();
                 foreach (SkinnedMeshRenderer r in rs)

@@ -91,9 +91,9 @@ namespace KerbinFauna.Logic
         {
             // A positive latitude heads at pi, which Step turns into a fall in latitude; a
             // negative one heads at zero, raising it. NaN means no heading.
-            return Math.Abs(lat) < 3.0
+            return Math.Abs(lat) < Arrived
                 ? double.NaN
-                : (lat > 0.0 ? Math.PI : Math.PI * 0.0) + wobble;
+                : (lat > 0.0 ? Math.PI : 0.0) + wobble;
         }
 
         // Advance a latitude/longitude by `metres` along a bearing.

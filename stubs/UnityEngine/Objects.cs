@@ -346,7 +346,7 @@ namespace UnityEngine
                 IEnumerator top = c.stack.Peek();
                 bool more;
                 try { more = top.MoveNext(); }
-                catch (Exception ex) { Debug.LogException(ex); more = false; c.stack.Clear(); break; }
+                catch (Exception ex) { Debug.LogException(ex); c.stack.Clear(); break; }
                 if (!more) { c.stack.Pop(); continue; }
                 object y = top.Current;
                 if (y is IEnumerator nested) { c.stack.Push(nested); continue; }

@@ -226,7 +226,7 @@ namespace UnityEngine
 
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
-            Vector4 c = projectionMatrix * (Vector4)worldToCameraMatrix.MultiplyPoint3x4(p).WithW(1f);
+            Vector4 c = projectionMatrix * worldToCameraMatrix.MultiplyPoint3x4(p).WithW(1f);
             float w = c.w;
             if (Mathf.Abs(w) < 1e-9f) w = 1e-9f;
             return new Vector3((c.x / w * 0.5f + 0.5f) * pixelWidth, (c.y / w * 0.5f + 0.5f) * pixelHeight, w);
