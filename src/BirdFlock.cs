@@ -181,10 +181,9 @@ namespace KerbinFauna
         /// </summary>
         public float SummaryEvery = 0.5f;
         /// <summary>
-        /// Most threats passed to the kernel. Its value of 16 also serves as the byte stride of
-        /// every Vector4 buffer.
+        /// Most threats passed to the kernel.
         /// </summary>
-        const int MaxThreats = 16;
+        internal const int MaxThreats = 16;
 
         readonly GroundFn ground;
         /// <summary>
@@ -265,8 +264,7 @@ namespace KerbinFauna
         const int Tracked = 512;
         Vector4[] posCache, velCache;
         /// <summary>
-        /// Histogram bins for distance from the centre. The value 64 also sets the thread groups of
-        /// the per-bird and clear dispatches, as ceil(n / 64).
+        /// Histogram bins for distance from the centre.
         /// </summary>
         const int Bins = 64;
         /// <summary>
@@ -327,7 +325,7 @@ namespace KerbinFauna
             perchData = new Vector4[count];
             // One Vector4 per bird: perch xyz and w = 1 when the bird has one; uploaded zeroed so
             // no bird has a perch until PickPerches fills it.
-            perchBuf = new ComputeBuffer(count, MaxThreats);
+            perchBuf = new ComputeBuffer(count, 16);
             perchBuf.SetData(perchData);
             rng = new System.Random(seed);
 
@@ -349,7 +347,7 @@ namespace KerbinFauna
             kShadeBlurY = cs.FindKernel("ShadeBlurY");
             // Two entries per group of 256 birds, rounded up: 1000 birds give 4 groups and 8
             // entries.
-            partial = new ComputeBuffer(2 * ((count + 255) / 256), MaxThreats);
+            partial = new ComputeBuffer(2 * ((count + 255) / 256), 16);
             partialData = new Vector4[partial.count];
             hist = new ComputeBuffer(Bins, 4);
             cs.SetBuffer(kSummary, "_Partial", partial);
@@ -372,20 +370,20 @@ namespace KerbinFauna
                 cs.SetBuffer(k, "_CellOf", cellOf); cs.SetBuffer(k, "_BlockSum", blockSum);
             }
 
-            pos = new ComputeBuffer(count, MaxThreats);
-            vel = new ComputeBuffer(count, MaxThreats);
-            posNext = new ComputeBuffer(count, MaxThreats);
-            velNext = new ComputeBuffer(count, MaxThreats);
-            anim = new ComputeBuffer(count, MaxThreats);
-            state = new ComputeBuffer(count, MaxThreats);
+            pos = new ComputeBuffer(count, 16);
+            vel = new ComputeBuffer(count, 16);
+            posNext = new ComputeBuffer(count, 16);
+            velNext = new ComputeBuffer(count, 16);
+            anim = new ComputeBuffer(count, 16);
+            state = new ComputeBuffer(count, 16);
             roll = new ComputeBuffer(count, 4);
             groundBuf = new ComputeBuffer(2 * GridN * GridN, 4);
-            pred = new ComputeBuffer(MaxThreats, MaxThreats);
+            pred = new ComputeBuffer(MaxThreats, 16);
             // Five count-sized regions of visible bird indices, matching the _VisBase offsets set
             // below for each level and the shadow.
-            vis = new ComputeBuffer(5 * count, 4);
+            vis = new ComputeBuffer((MaxLevels + 1) * count, 4);
             args = new ComputeBuffer(5 * (MaxLevels + 1), 4, ComputeBufferType.IndirectArguments);
-            levelMin = new ComputeBuffer(4, 4);
+            levelMin = new ComputeBuffer(MaxLevels, 4);
             // A 128×128 grid of counters bound to the step kernel as _Alarm; it is zeroed once
             // here and the kernel works with the cell size set in Step.
             alarm = new ComputeBuffer(128 * 128, 4);
@@ -888,9 +886,9 @@ namespace KerbinFauna
                 // The caches are allocated once and reused, so Last and LastVel point at arrays
                 // that later readbacks overwrite.
                 if (posCache == null) { posCache = new Vector4[sampled]; velCache = new Vector4[sampled]; }
-                AsyncGPUReadback.Request(vel, sampled * MaxThreats, 0, r =>
+                AsyncGPUReadback.Request(vel, sampled * 16, 0, r =>
                 { if (!r.hasError) r.GetData<Vector4>().CopyTo(velCache); });
-                AsyncGPUReadback.Request(pos, sampled * MaxThreats, 0, r =>
+                AsyncGPUReadback.Request(pos, sampled * 16, 0, r =>
                 {
                     if (!r.hasError)
                     {
@@ -922,20 +920,20 @@ namespace KerbinFauna
             cs.SetInt("_Topo", Count > Tracked ? 1 : 0);
             // Clear runs one 64-thread group per 64 cells; Bin and Fill run one per 64 birds,
             // rounded up.
-            cs.Dispatch(kClear, cells / Bins, 1, 1);
+            cs.Dispatch(kClear, cells / 64, 1, 1);
             cs.SetBuffer(kBin, "_PosR", pos);
-            cs.Dispatch(kBin, (Count + Bins - 1) / Bins, 1, 1);
+            cs.Dispatch(kBin, (Count + 63) / 64, 1, 1);
             // Three passes: within a block, across the blocks, within the blocks' totals.
             cs.Dispatch(kScan, cells / 1024, 1, 1);
             // With a single 1024-cell block there are no block totals to combine, so the extra
             // passes are skipped.
             if (cells > 1024) { cs.Dispatch(kScanTops, 1, 1, 1); cs.Dispatch(kScanAdd, cells / 1024, 1, 1); }
-            cs.Dispatch(kFill, (Count + Bins - 1) / Bins, 1, 1);
+            cs.Dispatch(kFill, (Count + 63) / 64, 1, 1);
 
             // Binds each buffer every step because the swap below changes which buffer is current.
             cs.SetBuffer(kStep, "_PosR", pos); cs.SetBuffer(kStep, "_VelR", vel);
             cs.SetBuffer(kStep, "_PosNext", posNext); cs.SetBuffer(kStep, "_VelNext", velNext);
-            cs.Dispatch(kStep, (Count + Bins - 1) / Bins, 1, 1);
+            cs.Dispatch(kStep, (Count + 63) / 64, 1, 1);
             (pos, posNext) = (posNext, pos);
             (vel, velNext) = (velNext, vel);
         }
@@ -1095,7 +1093,7 @@ namespace KerbinFauna
             Material.SetMatrix("_ToWorld", toWorld);
             Material.SetFloat("_Scale", Body);
             Material.SetFloat("_Ahead", ahead);
-            cs.Dispatch(kCull, (Count + Bins - 1) / Bins, 1, 1);
+            cs.Dispatch(kCull, (Count + 63) / 64, 1, 1);
             Material.SetBuffer("_Pos", pos); Material.SetBuffer("_Vel", vel);
             Material.SetBuffer("_Anim", anim);
             Material.SetBuffer("_Roll", roll);
@@ -1227,7 +1225,7 @@ namespace KerbinFauna
             // Clear, splat, horizontal blur and vertical blur must run in this order; the last
             // pass writes the texture the projector samples.
             cs.Dispatch(kShadeClear, ShadeN * ShadeN / 64, 1, 1);
-            cs.Dispatch(kShadeSplat, (Count + Bins - 1) / Bins, 1, 1);
+            cs.Dispatch(kShadeSplat, (Count + 63) / 64, 1, 1);
             cs.Dispatch(kShadeBlurX, ShadeN * ShadeN / 64, 1, 1);
             cs.Dispatch(kShadeBlurY, ShadeN * ShadeN / 64, 1, 1);
 

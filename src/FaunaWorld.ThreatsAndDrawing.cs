@@ -90,7 +90,7 @@ namespace KerbinFauna
                 {
                     double noise = VesselNoise(v);
                     // Only the atmosphere gives an engine's sound something to carry through.
-                    if (noise > 0 && v.staticPressurekPa / 101.325 > 0.005) { eco.Hear(lat, lon, noise, false); }
+                    if (noise > 0 && v.staticPressurekPa / 101.325 > Noise.VacuumAtm) { eco.Hear(lat, lon, noise, false); }
                     // Heard a second time with the underwater flag when the vessel is splashed or
                     // below sea level, so a vessel can be heard in both air and water.
                     if (noise > 0 && (v.Splashed || v.altitude < 0)) { eco.Hear(lat, lon, noise, true); }

@@ -64,8 +64,8 @@ namespace KerbinFauna
         readonly Ecosystem eco = new Ecosystem();
         readonly Dictionary<CelestialBody, List<double[]>> clearings = new Dictionary<CelestialBody, List<double[]>>();
         readonly List<KeyValuePair<double, KeyValuePair<LiveHerd, int>>> nearCandidates = new List<KeyValuePair<double, KeyValuePair<LiveHerd, int>>>();
-        readonly Vector4[] flockThreats = new Vector4[16];
-        readonly Vector4[] schoolThreats = new Vector4[16], schoolThreatVel = new Vector4[16];
+        readonly Vector4[] flockThreats = new Vector4[BirdFlock.MaxThreats];
+        readonly Vector4[] schoolThreats = new Vector4[FishSchool.MaxPredators], schoolThreatVel = new Vector4[FishSchool.MaxPredators];
         readonly Matrix4x4[] batch = new Matrix4x4[1023];
         readonly Plane[] frustum = new Plane[6];
 

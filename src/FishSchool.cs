@@ -105,7 +105,7 @@ namespace KerbinFauna
         public float LodPixels = 16f;                       // the near mesh's cutoff; the coarsest model's once models are set
         public float[] ModelPixels = new float[0];          // the cutoffs of the models, finest first
 
-        const int MaxPredators = 16;
+        internal const int MaxPredators = 16;
         /// <summary>
         /// Interleaved position and velocity pairs. The whole array is uploaded each step; slots
         /// past the current predator count keep what an earlier step wrote.

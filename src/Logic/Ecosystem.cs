@@ -112,7 +112,7 @@ namespace KerbinFauna.Logic {
         public void Hear(double x, double y, double level, bool underwater) {
             foreach (Member m in Members)
                 if ((m.Species.Stats.Medium == Medium.Water) == underwater)
-                    m.Herd.Hear(x - m.OffsetX, y - m.OffsetY, level, underwater ? 0.0005 : 0.005);
+                    m.Herd.Hear(x - m.OffsetX, y - m.OffsetY, level, underwater ? Noise.WaterAbsorb : Noise.AirAbsorb);
         }
 
         // what a hunter really goes after: in water anything it eats, on land only prey

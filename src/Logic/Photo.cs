@@ -61,8 +61,8 @@ namespace KerbinFauna.Logic
 
         // Whether an animal is in frame at all.
         public static bool InFrame(in PhotoCandidate c) =>
-            c.Distance > 0.0 && Math.Abs(c.X - 0.5) <= 0.3
-            && Math.Abs(c.Y - 0.5) <= 0.3;
+            c.Distance > 0.0 && Math.Abs(c.X - 0.5) <= Frame / 2
+            && Math.Abs(c.Y - 0.5) <= Frame / 2;
 
         // Which single animal the camera records: the largest in frame that is
         // unblocked and tall enough. Why the shot is short is said in words for
