@@ -248,7 +248,7 @@ namespace KerbinFauna
             // Each subject ID is "kfWildlifePhoto@" + body name + "SrfLanded" + species name +
             // half. A subject that is not found adds 0.
             foreach (string half in new[] { "Camera", "InPerson" })
-                sum += ResearchAndDevelopment.GetSubjectByID("kfWildlifePhoto@" + b.name
+                sum += ResearchAndDevelopment.GetSubjectByID(ModuleFaunaCamera.ExperimentId + "@" + b.name
                     + ExperimentSituations.SrfLanded.ToString() + s.Name + half)?.science ?? 0;
             // Example: 6 from the camera and 4 in person at a multiplier of 1.5 gives 15.
             return sum * HighLogic.CurrentGame.Parameters.Career.ScienceGainMultiplier;
