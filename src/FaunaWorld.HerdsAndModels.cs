@@ -562,19 +562,12 @@ namespace KerbinFauna
         if (ux * d[0] + uy * d[1] + uz * d[2] > d[3]) return true;
       return false;
 
-      // Adds the disc for one point; a null from ClearingOf is skipped.
+      // Adds the disc for one point.
       void Disc(double plat, double plon, double r)
       {
-        double[] c = ClearingOf(b, plat, plon, r);
-        if (c != null) list.Add(c);
+        var into = new Builder { Declared = list, Body = b };
+        AddArea(plat, plon, r, ref into);
       }
-    }
-
-    // A cleared disc of radius r metres around a point: its unit vector and the cos of its angular radius.
-    static double[] ClearingOf(CelestialBody b, double lat, double lon, double r)
-    {
-      double a = lat * Math.PI / 180, o = lon * Math.PI / 180;
-      return new[] { Math.Cos(a) * Math.Cos(o), Math.Cos(a) * Math.Sin(o), Math.Sin(a), Math.Cos(r / b.Radius) };
     }
 
     void OnKilled(Ecosystem.Member prey, int i, SpeciesDef by)

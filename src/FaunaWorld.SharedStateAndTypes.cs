@@ -4,7 +4,7 @@
  * tracked. Visual groups a model's mesh parts, animation clip names, pooled close-range models and
  * pre-baked Flip cycles. LiveHerd ties a species on a body to an ecosystem member and per-animal
  * sampling arrays, optionally with a fish school or bird flock, and Swarm gathers Migrant entries
- * under one migration definition and bearing. Arm turns a center in degrees and a surface radius
+ * under one migration definition and bearing. AddArea turns a center in degrees and a surface radius
  * into a unit direction plus angular-radius cosine and appends it to a Builder's list.
  */
 using System;
@@ -56,7 +56,7 @@ namespace KerbinFauna
             new Dictionary<SpeciesDef, MigrationDef>();
 
         /// <summary>
-        /// Arm takes this struct by ref, so it reads the caller's Body directly; Declared is a
+        /// AddArea takes this struct by ref, so it reads the caller's Body directly; Declared is a
         /// reference, so added entries land in the caller's list either way.
         /// </summary>
         struct Builder
@@ -67,7 +67,7 @@ namespace KerbinFauna
 
         // A circular area on the body's surface: the unit direction of its center and the cosine of
         // its angular radius, in the body's own frame.
-        static void Arm(double qLat, double qLon, double radius, ref Builder b)
+        static void AddArea(double qLat, double qLon, double radius, ref Builder b)
 
         {
             // Degrees to radians, for example qLat 60 gives la1 of about 1.047.
