@@ -261,9 +261,9 @@ namespace KerbinFauna
             // silhouette flag asks for.
             if (!pictures.ContainsKey(s.Name))
             {
-                FaunaWorld.CardPicture(s, 320, 220, out Texture2D dark, out Texture2D light);
-                pictures[s.Name] = dark;
-                silhouettes[s.Name] = light;
+                FaunaWorld.CardPicture(s, 320, 220, out Texture2D full, out Texture2D sil);
+                pictures[s.Name] = full;
+                silhouettes[s.Name] = sil;
             }
             // Both caches were filled together, so either lookup finds its key.
             return silhouette ? silhouettes[s.Name] : pictures[s.Name];

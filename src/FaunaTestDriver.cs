@@ -1486,13 +1486,13 @@ namespace KerbinFauna
 			Texture2D sheet = new Texture2D(cols * 160, rows * 110, TextureFormat.RGB24, false);
 			for (int i = 0; i < all.Count; i++)
 			{
-				FaunaWorld.CardPicture(all[i], 160, 110, out Texture2D pic, out Texture2D lab);
-				// Rows count down from the top of the sheet. The label goes 110 pixels below its
+				FaunaWorld.CardPicture(all[i], 160, 110, out Texture2D pic, out Texture2D sil);
+				// Rows count down from the top of the sheet. The silhouette goes 110 pixels below its
 				// picture.
 				int x = (i % cols) * 160, y = (rows - 1 - i / cols * 2) * 110;
 				sheet.SetPixels(x, y, 160, 110, pic.GetPixels());
-				sheet.SetPixels(x, y - 110, 160, 110, lab.GetPixels());
-				Destroy(pic); Destroy(lab);
+				sheet.SetPixels(x, y - 110, 160, 110, sil.GetPixels());
+				Destroy(pic); Destroy(sil);
 			}
 			sheet.Apply();
 			File.WriteAllBytes(Path.Combine(outDir, "cards.png"), sheet.EncodeToPNG());

@@ -142,30 +142,30 @@ namespace KerbinFauna
     static void Bake(SpeciesDef s, Visual v, GameObject probe, Animation pa)
     {
       // Every travel clip the model has, and the rest clip where a resting pose was found.
-      var games = new List<string>();
+      var clips = new List<string>();
       foreach (var clip in new[] {v.walk, v.run, v.stalk, v.swim, v.fly, v.glide})
-        if (clip != null && pa[clip] != null && !games.Contains(clip)) games.Add(clip);
-      if (v.restHold >= 0 && pa[v.rest] != null && !games.Contains(v.rest)) games.Add(v.rest);
-      if (games.Count == 0) return;
+        if (clip != null && pa[clip] != null && !clips.Contains(clip)) clips.Add(clip);
+      if (v.restHold >= 0 && pa[v.rest] != null && !clips.Contains(v.rest)) clips.Add(v.rest);
+      if (clips.Count == 0) return;
       int verts = 0;
       foreach (var sk in probe.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         if (sk.sharedMesh != null) verts += sk.sharedMesh.vertexCount;
       // Eight poses per clip while the baked vertices fit the budget, else four; zero leaves
       // the count to each clip below.
-      int poses = verts * 8 * games.Count <= 400000 ? 8 : verts * 4 * games.Count <= 400000 ? 4 : 0;
+      int poses = verts * 8 * clips.Count <= 400000 ? 8 : verts * 4 * clips.Count <= 400000 ? 4 : 0;
       int left = 400000;
       // Among heavy models the clips are taken in order until the budget runs out; the
       // unbaked ones keep the idle pose in the far tier.
-      if (poses == 0) games.Sort((x, y) => pa[x].length.CompareTo(pa[y].length));
+      if (poses == 0) clips.Sort((x, y) => pa[x].length.CompareTo(pa[y].length));
       var skip = new List<string>();
-      foreach (var clip in games.ToArray())
+      foreach (var clip in clips.ToArray())
       {
         // A found rest pose takes one frame. Other clips take the shared count, or, when that is
         // 0, one frame for glide and four for the rest.
         int per = clip == v.rest && v.restHold >= 0 ? 1 : poses > 0 ? poses : clip == v.glide ? 1 : 4;
         // A clip that does not fit is dropped, but later clips that still fit the remaining budget
         // are taken.
-        if (verts * per > left) { games.Remove(clip); skip.Add(clip); }
+        if (verts * per > left) { clips.Remove(clip); skip.Add(clip); }
         else left -= verts * per;
       }
       if (skip.Count > 0)
@@ -175,7 +175,7 @@ namespace KerbinFauna
       var byName = new Dictionary<string, Transform>();
       foreach (var t in probe.GetComponentsInChildren<Transform>(true))
         if (!byName.ContainsKey(t.name)) byName[t.name] = t;
-      foreach (var clip in games)
+      foreach (var clip in clips)
       {
         var state = pa[clip];
         bool hold = clip == v.rest && v.restHold >= 0;   // one resting pose, and only where the search found one

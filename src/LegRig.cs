@@ -196,26 +196,26 @@ namespace KerbinFauna
             var diag = new System.Text.StringBuilder("floor " + floor.ToString("F3") + " top " + top.ToString("F3") + "; contacts:");
             foreach (int start in contact)
             {
-                int b = start, named2 = -1;
+                int b = start, handBone = -1;
                 // Climb while the parent is a listed bone still in the planting band and none of
                 // parent, grandparent and great-grandparent joins distant contacts; any of them
                 // missing also stops it.
                 for (;;)
                 {
-                    // named2 ends as the highest hand-like bone passed on the climb.
-                    if (handLike(bones[b].name)) named2 = b;
+                    // handBone ends as the highest hand-like bone passed on the climb.
+                    if (handLike(bones[b].name)) handBone = b;
                     Transform p = bones[b].parent; int up = p != null ? bones.IndexOf(p) : -1;
                     if (up < 0 || !planting(up) || split(p) || p.parent == null || split(p.parent)
                         || p.parent.parent == null || split(p.parent.parent)) break;
                     b = up;
                 }
                 // A hand-like name met on the way takes precedence over the topmost bone reached.
-                if (named2 >= 0) b = named2;
-                Transform pa2 = bones[b].parent, gp = pa2 != null ? pa2.parent : null;
+                if (handBone >= 0) b = handBone;
+                Transform parent = bones[b].parent, gp = parent != null ? parent.parent : null;
                 diag.Append(" " + bones[start].name + "->" + bones[b].name);
                 // A foot needs a grandparent other than the root and a parent that joins no
                 // distant contacts; two contacts climbing to the same bone add it once.
-                if (gp != null && gp != root && !split(pa2) && !appendage(bones[b]) && !feet.Contains(b))
+                if (gp != null && gp != root && !split(parent) && !appendage(bones[b]) && !feet.Contains(b))
                     feet.Add(b);
             }
             // each foot's mirror on the other side is a foot too

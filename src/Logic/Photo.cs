@@ -104,17 +104,17 @@ namespace KerbinFauna.Logic
             var maxDensity = 0.0;
             // The tags and biomes of every habitat count together, and the densest habitat sets
             // the rarity.
-            var sixways = 0;
+            var tagsAndBiomes = 0;
             foreach (var h in s.Habitats)
             {
                 maxDensity = Math.Max(maxDensity, h.Density);
-                sixways += h.Tags.Count + h.Biomes.Count;
+                tagsAndBiomes += h.Tags.Count + h.Biomes.Count;
             }
             // Density 0.05, two tags or biomes and size 1.2 give 3; density 0.0125 doubles that to
             // 6.
             var v = 3.0
                 * Math.Sqrt(0.05 / Math.Max(maxDensity, 1e-4))
-                * Math.Sqrt(2.0 / Math.Max(1, sixways))
+                * Math.Sqrt(2.0 / Math.Max(1, tagsAndBiomes))
                 * Math.Pow(Math.Max(s.Length, s.Height) / 1.2, 1.0 / 3.0);
             // Rounds to the nearest half (Math.Round sends exact midpoints to even) and keeps the
             // result between 1 and 15, so a zero size gives 1.
