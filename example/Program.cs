@@ -91,7 +91,7 @@ namespace KerbinFauna.Example
             Vector3d up = (kerbal.vessel.GetWorldPos3D() - Host.Kerbin.position).normalized;
             for (int k = 0; k < 100; k++)
             {
-                Vector3 to = (Vector3)(w.TestNearestAnimal("strider", strider) + up * 0.9 - (Vector3d)eye.vessel.GetWorldPos3D());
+                Vector3 to = (Vector3)(w.TestNearestAnimal("strider", strider) + up * 0.9 - eye.vessel.GetWorldPos3D());
                 Vector3 north = Vector3.ProjectOnPlane(Host.Kerbin.transform.up, (Vector3)up);
                 eye.Pan.Push(Mathf.DeltaAngle(eye.Pan.Target, Vector3.SignedAngle(north, Vector3.ProjectOnPlane(to, (Vector3)up), (Vector3)up)));
                 eye.Tilt.Push(Mathf.Atan2(Vector3.Dot(to, (Vector3)up), Vector3.ProjectOnPlane(to, (Vector3)up).magnitude) * Mathf.Rad2Deg - eye.Tilt.Target);

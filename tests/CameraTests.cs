@@ -107,9 +107,9 @@ namespace KerbinFauna.Tests
             PhotoCandidate Cand(double h, double d = 20, Moment m = Moment.None, bool blocked = false) =>
                 new PhotoCandidate { Species = "S" + h, X = 0.5, Y = 0.5, HeightFrac = h, Distance = d, Moment = m, Blocked = blocked };
             var cs = new[] { Cand(0.2, m: Moment.Hunt), Cand(0.4, m: Moment.Kill), Cand(0.9, d: 500), Cand(0.6, blocked: true) };
-            Assert.Equal(1, Photo.Best(cs, 400, out string why));
+            Assert.Equal(1, Photo.Best(cs, 400, out _));
             Assert.Equal(Moment.Kill, Photo.BestMoment(cs, 400));
-            Assert.Equal(-1, Photo.Best(new[] { Cand(0.05) }, 400, out why));
+            Assert.Equal(-1, Photo.Best(new[] { Cand(0.05) }, 400, out string why));
             Assert.StartsWith("S0.05: too small", why);
             Assert.Equal(-1, Photo.Best(new[] { Cand(0.6, blocked: true) }, 400, out why));
             Assert.EndsWith("out of sight", why);
