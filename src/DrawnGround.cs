@@ -71,7 +71,7 @@ namespace KerbinFauna
         public static string Tree(CelestialBody b, double lat, double lon)
         {
             var pqs = b.pqsController;
-            var frame = pqs != null && pqs.quads != null ? Frame(pqs) : null;
+            var frame = Frame(pqs);
             if (frame == null) return "tree: no terrain quads";
             Vector3d wp = b.GetWorldSurfacePosition(lat, lon, 0);
             Vector3d up = ((Vector3d)frame.InverseTransformDirection((wp - b.position).normalized)).normalized;
@@ -148,9 +148,10 @@ namespace KerbinFauna
             return best;
         }
 
-        // The parent of the root quads.
+        // The parent of the root quads; null without a terrain controller or its quads.
         private static Transform Frame(PQS pqs)
         {
+            if (pqs == null || pqs.quads == null) return null;
             foreach (PQ q in pqs.quads)
                 if (q != null && q.transform.parent != null) return q.transform.parent;
             return null;
