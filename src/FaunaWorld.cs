@@ -284,7 +284,7 @@ namespace KerbinFauna
                     // Only the ground distance counts here, with height removed, as a cheap first
                     // cut: with a Range of 200 m, a vessel 1300 m away sideways is skipped before
                     // any animal is checked.
-                    if ((rel - up * Vector3d.Dot(rel, up)).magnitude > 500.0 + hw.herd.S.Range + 500.0) continue;
+                    if ((rel - up * Vector3d.Dot(rel, up)).magnitude > Bestiary.MetRange + hw.herd.S.Range + 500.0) continue;
                     int near = -1;
                     // A school or flock is tested against its centre; any other herd against its
                     // living animals, the loop stopping at the first one within 500 m.
